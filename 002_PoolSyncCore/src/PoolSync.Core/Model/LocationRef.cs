@@ -1,0 +1,3 @@
+namespace PoolSync.Core.Model;
+
+public sealed record LocationRef(LocationKey Key, string? Title);

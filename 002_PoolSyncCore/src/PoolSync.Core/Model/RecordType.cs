@@ -1,0 +1,11 @@
+namespace PoolSync.Core.Model;
+
+public enum RecordType
+{
+    Highlight,
+    Note,
+    Tag,
+    TagAssignment,
+    Bookmark,
+    InputField
+}
