@@ -116,12 +116,12 @@ public static class StudyReader
                 .ToList();
             var guid = u.GetString(4);
             records.Add(new Highlight(
-                UserGuid: guid,
+                UserMarkGuid: guid,
                 ColorIndex: u.GetInt32(1),
-                Style: u.GetInt32(3),
+                StyleIndex: u.GetInt32(3),
                 Version: u.GetInt32(5),
                 Location: LocationFor(locations, u.GetInt64(2)),
-                BlockRanges: blockRanges));
+                Ranges: blockRanges));
             userMarkGuids[userMarkId] = guid;
         }
         return userMarkGuids;
@@ -143,8 +143,8 @@ public static class StudyReader
             var loc = r.IsDBNull(3) ? null : locations.GetValueOrDefault(r.GetInt64(3));
             var noteGuid = r.GetString(1);
             records.Add(new Note(
-                NoteGuid: noteGuid,
-                UserGuid: userGuid,
+                Guid: noteGuid,
+                UserMarkGuid: userGuid,
                 Location: loc,
                 Title: r.StringOrNull(4),
                 Content: r.StringOrNull(5),
