@@ -1,4 +1,3 @@
-using PoolSync.Core.Abstractions;
 using PoolSync.Protocol;
 
 namespace PoolSync.Client.Sync;

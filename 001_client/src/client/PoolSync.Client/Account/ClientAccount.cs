@@ -91,8 +91,7 @@ public sealed class ClientAccount
     public async Task<SyncEngine> OpenEngineAsync(CancellationToken ct)
     {
         var credentials = Credentials ?? throw new InvalidOperationException("not logged in");
-        var state = await StateFile.LoadAsync(_files.StateFile, credentials.AccountKey, ct).ConfigureAwait(false);
-        return new SyncEngine(Client, credentials.AccountKey, credentials.DeviceId, state);
+        return await SyncEngine.OpenAsync(Client, credentials.AccountKey, _files.StateFile, credentials.DeviceId.ToString(), ct: ct).ConfigureAwait(false);
     }
 
     /// <summary>Removes the device and then wipes the local data (spec §16: "This device's state is deleted locally only after the server confirmation" — any other failure propagates and nothing is wiped).</summary>

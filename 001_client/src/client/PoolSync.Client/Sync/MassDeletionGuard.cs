@@ -21,7 +21,7 @@ public static class MassDeletionGuard
     [
         RecordType.Highlight,
         RecordType.Note,
-        RecordType.TagDefinition,
+        RecordType.Tag,
         RecordType.TagAssignment,
         RecordType.Bookmark,
     ];
