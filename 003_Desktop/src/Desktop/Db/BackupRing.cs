@@ -1,6 +1,5 @@
 using System.Globalization;
 using PoolSync.Core.Format;
-using PoolSync.Core.Util;
 using PoolSync.Desktop.JwLibrary;
 
 namespace PoolSync.Desktop.Db;

@@ -197,7 +197,7 @@ public sealed class SyncLoop
                 // Enquanto o ciclo está emperrado o cursor não anda: espera antes de
                 // perguntar de novo.
                 var statusKind = _coordinator.Current.Status.Kind;
-                if (statusKind is SyncStatusKind.HalfComplete or SyncStatusKind.StuckCycle)
+                if (statusKind is SyncStatusKind.FirstSyncConfirmation or SyncStatusKind.MassDeletionGuard)
                 {
                     await Task.Delay(LongPollError, _time, ct).ConfigureAwait(false);
                     continue;

@@ -1,3 +1,4 @@
+using PoolSync.Core;
 using PoolSync.Desktop.JwLibrary;
 
 namespace PoolSync.Desktop.Db;
@@ -23,17 +24,6 @@ public sealed class JwLibraryGateway(
     public DbSnapshot Read(JwLibraryLocation location) => reader.Read(location);
     public DbSnapshot Write(JwLibraryLocation location, Core.Model.StudyState state) => writer.Write(location, state);
     public string Backup(JwLibraryLocation location) => backups.Save(location);
-}
-
-/// <summary>Fachada sobre os módulos de banco do JW Library.</summary>
-public interface IJwLibraryGateway
-{
-    JwLibraryLocateResult Locate();
-    DbSnapshot Read(JwLibraryLocation location);
-    DbSnapshot Write(JwLibraryLocation location, Core.Model.StudyState state);
-
-    /// <summary>Salva o arquivo atual na rodada de backups e devolve o caminho salvo.</summary>
-    string Backup(JwLibraryLocation location);
 }
 
 public sealed class JwLibraryOpenException : PoolSyncException

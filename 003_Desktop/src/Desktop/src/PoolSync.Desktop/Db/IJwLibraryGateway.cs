@@ -13,5 +13,6 @@ public interface IJwLibraryGateway
 
     DbSnapshot Write(JwLibraryLocation location, StudyState state);
 
+    /// <summary>Salva o arquivo atual na rodada de backups e devolve o caminho salvo.</summary>
     string Backup(JwLibraryLocation location);
 }
