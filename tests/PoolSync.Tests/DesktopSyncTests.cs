@@ -8,10 +8,11 @@ using static PoolSync.Tests.Fixtures;
 
 namespace PoolSync.Tests;
 
-public class DesktopSyncTests : IAsyncLifetime
+/// <summary>Two PCs on one account, through a server stand-in of their own.</summary>
+public abstract class TwoPcs : IAsyncLifetime
 {
-    private Server _server = null!;
-    private readonly string _user = "u" + Guid.NewGuid().ToString("N")[..12];
+    private protected Server _server = null!;
+    protected readonly string _user = "u" + Guid.NewGuid().ToString("N")[..12];
 
     public async Task InitializeAsync() => _server = await Server.StartAsync();
     public async Task DisposeAsync() => await _server.DisposeAsync();
@@ -19,12 +20,13 @@ public class DesktopSyncTests : IAsyncLifetime
     private static readonly Tag Study = Tag("Estudo");
 
     /// <summary>A highlight, a note on it, a tag on the note and a bookmark.</summary>
-    private static StudyState Studied() => State(Highlight("h1"), Note("n1", "anotação", markGuid: "h1"), Study,
+    internal static StudyState Studied() => State(Highlight("h1"), Note("n1", "anotação", markGuid: "h1"), Study,
         TagOnNote(Study, "n1"), Bookmark(0, "Marcador"));
 
-    private async Task<(Pc A, Pc B)> TwoPcsAsync(DesktopSettings? settingsOfB = null)
+    /// <summary>PC A registers with <paramref name="study"/> and syncs; PC B logs in.</summary>
+    internal async Task<(Pc A, Pc B)> TwoPcsAsync(DesktopSettings? settingsOfB = null, StudyState? study = null)
     {
-        var a = await Pc.StartAsync(_server, _user, register: true, Studied());
+        var a = await Pc.StartAsync(_server, _user, register: true, study ?? Studied());
         await a.SyncAsync();
         return (a, await Pc.StartAsync(_server, _user, register: false, settings: settingsOfB));
     }
@@ -34,7 +36,10 @@ public class DesktopSyncTests : IAsyncLifetime
         for (var i = 0; i < 300 && !condition(); i++) await Task.Delay(50);
         Assert.True(condition());
     }
+}
 
+public class DesktopSyncTests : TwoPcs
+{
     [Fact]
     public async Task Records_added_on_one_pc_reach_the_other_and_edits_and_deletions_come_back()
     {

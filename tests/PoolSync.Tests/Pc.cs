@@ -24,6 +24,7 @@ internal sealed class Pc : IDisposable
     public required DbWatcher Watcher { get; init; }
     public required SyncCoordinator Coordinator { get; init; }
     public required SyncLoop Loop { get; init; }
+    public required BirthTimes Births { get; init; }
 
     public string Db => Locator.ExpectedLocation()!.DbPath;
     public StudyState Study => StudyReader.Read(Db);
@@ -51,13 +52,14 @@ internal sealed class Pc : IDisposable
         var backups = new BackupRing(paths, time);
         var gateway = new JwLibraryGateway(locator, new DbReader(paths), new SafeDbWriter(paths, backups, jw), backups);
         var watcher = new DbWatcher(() => locator.Locate().Location, time, quiet: TimeSpan.FromMilliseconds(200));
-        var coordinator = new SyncCoordinator(engine, new SuppressingGateway(gateway, watcher), jw, store,
+        var births = new BirthTimes(new SuppressingGateway(gateway, watcher));
+        var coordinator = new SyncCoordinator(engine, births, jw, store,
             new AppliedStateStore(paths.AppliedFile), time);
         var loop = new SyncLoop(coordinator, engine, account.Client, jw, watcher, time);
         return new Pc
         {
             Paths = paths, Account = account, Locator = locator, JwLibrary = jw, Engine = engine, Settings = store,
-            Watcher = watcher, Coordinator = coordinator, Loop = loop,
+            Watcher = watcher, Coordinator = coordinator, Loop = loop, Births = births,
         };
     }
 
@@ -67,6 +69,20 @@ internal sealed class Pc : IDisposable
     public void Edit(StudyState study) => StudyWriter.Write(Db, study);
 
     public void Dispose() => Watcher.Dispose();
+}
+
+/// <summary>
+/// Windows' file creation time, which the guard reads to tell a recreated db: Linux has none (.NET reports the
+/// last change there), so the test PCs keep one per db, new only when the file is made anew.
+/// </summary>
+internal sealed class BirthTimes(IJwLibraryGateway inner) : IJwLibraryGateway
+{
+    public DateTime Born { get; set; } = DateTime.UtcNow;
+    public JwLibraryLocateResult Locate() => inner.Locate();
+    public DbSnapshot Read(JwLibraryLocation location) => inner.Read(location) with { CreatedUtc = Born };
+    public DbSnapshot Write(JwLibraryLocation location, StudyState state)
+        => inner.Write(location, state) with { CreatedUtc = Born = DateTime.UtcNow };
+    public string Backup(JwLibraryLocation location) => inner.Backup(location);
 }
 
 /// <summary>JW Library's process, opened and closed by the test.</summary>

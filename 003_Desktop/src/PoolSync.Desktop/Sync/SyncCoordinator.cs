@@ -39,18 +39,75 @@ public sealed class SyncCoordinator(
     public event Action? WaitForJwLibraryExitRequested;
 
     /// <summary>Um ciclo automático: respeita "perguntar antes de aplicar".</summary>
-    public Task SyncOnceAsync(CancellationToken ct) => RunAsync(applyNow: false, ct);
+    public Task SyncOnceAsync(CancellationToken ct) => RunAsync(c => CycleAsync(Consent.None, c), ct);
 
     /// <summary>Sincronizar agora: grava mesmo com "perguntar antes de aplicar".</summary>
-    public Task SyncNowAsync(CancellationToken ct) => RunAsync(applyNow: true, ct);
+    public Task SyncNowAsync(CancellationToken ct) => RunAsync(c => CycleAsync(Consent.ApplyNow, c), ct);
 
-    private async Task RunAsync(bool applyNow, CancellationToken ct)
+    /// <summary>Grava o que "perguntar antes de aplicar" segurou.</summary>
+    public Task ApplyPendingNowAsync(CancellationToken ct) => SyncNowAsync(ct);
+
+    /// <summary>Primeira sincronização deste PC: junta tudo — cada registro daqui sobe como novo.</summary>
+    public Task ConfirmFirstSyncAsync(CancellationToken ct) => RunAsync(c => CycleAsync(Consent.MergeFirstSync, c), ct);
+
+    /// <summary>O usuário confirmou as exclusões que a trava segurou: este ciclo passa.</summary>
+    public Task ConfirmMassDeletionAsync(CancellationToken ct) => RunAsync(c => CycleAsync(Consent.Deletions, c), ct);
+
+    /// <summary>Pausa (nenhum ciclo toca o banco nem o servidor) ou retoma; a escolha fica nas configurações.</summary>
+    public Task SetPausedAsync(bool paused, CancellationToken ct) => RunAsync(c =>
+    {
+        settings.Save(settings.Load() with { Paused = paused });
+        return CycleAsync(Consent.None, c);
+    }, ct);
+
+    /// <summary>O estudo da conta substitui o deste JW Library; nada daqui sobe.</summary>
+    public Task RestoreFromAccountAsync(CancellationToken ct) => RunAsync(async c =>
+    {
+        if (Locate() is not { } location) return;
+        var result = Take(await engine.SyncAsync(StudyState.Empty, StudyState.Empty, c).ConfigureAwait(false));
+        var db = gateway.Write(location, result.State);
+        applied.Save(db.State, db.CreatedUtc);
+        Settle(Outcome(result), result, moved: true);
+    }, ct);
+
+    /// <summary>Os aparelhos novos já foram vistos: saem do aviso.</summary>
+    public void AcknowledgeNewDevices()
+    {
+        _newDevices = [];
+        Publish(Current with { NewDevices = [] });
+    }
+
+    /// <summary>O registro que está no estado sincronizado agora, para a tela dos conflitos.</summary>
+    public StudyRecord? Find(RecordKey key) => engine.Current.State.Get(key);
+
+    /// <summary>Resolve um conflito como o usuário escolheu e grava o resultado.</summary>
+    public Task ResolveConflictAsync(RecordKey key, ConflictChoice choice, CancellationToken ct)
+        => ResolveAsync(conflicts => conflicts.Where(c => c.Key == key).Select(c => (c, choice)), ct);
+
+    /// <summary>Resolve todos os conflitos ficando com a versão mais nova de cada um.</summary>
+    public Task ResolveAllNewestAsync(CancellationToken ct)
+        => ResolveAsync(conflicts => conflicts.Select(c =>
+            (c, c.KeptTimestamp.CompareTo(c.DiscardedTimestamp) >= 0 ? ConflictChoice.KeepCurrent : ConflictChoice.KeepOther)), ct);
+
+    private Task ResolveAsync(Func<IEnumerable<Conflict>, IEnumerable<(Conflict Conflict, ConflictChoice Choice)>> choose,
+        CancellationToken ct) => RunAsync(async c =>
+    {
+        Take(await engine.ApplyLocalOperationsAsync((sync, clock) => choose(sync.Conflicts.Values)
+            .SelectMany(x => SyncConflictResolver.Resolve(sync, x.Conflict, x.Choice, clock)).ToList(), c).ConfigureAwait(false));
+        await CycleAsync(Consent.ApplyNow, c).ConfigureAwait(false);
+    }, ct);
+
+    /// <summary>O que o usuário autorizou neste ciclo.</summary>
+    [Flags]
+    private enum Consent { None = 0, ApplyNow = 1, MergeFirstSync = 2, Deletions = 4 }
+
+    private async Task RunAsync(Func<CancellationToken, Task> action, CancellationToken ct)
     {
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             LastCycleFailedTransiently = false;
-            await CycleAsync(applyNow, ct).ConfigureAwait(false);
+            await action(ct).ConfigureAwait(false);
         }
         catch (Exception e) when (StatusFor(e) is { } status)
         {
@@ -64,7 +121,18 @@ public sealed class SyncCoordinator(
         }
     }
 
-    private async Task CycleAsync(bool applyNow, CancellationToken ct)
+    /// <summary>Onde está o banco; sem ele, publica por quê.</summary>
+    private JwLibraryLocation? Locate()
+    {
+        var located = gateway.Locate();
+        if (located.Location is null)
+            Publish(Current with { Status = new CoordinatorStatus(SyncStatusKind.JwLibraryNotFound, Message: NotFound(located.Problem)) });
+        else
+            Publish(Current with { Status = new CoordinatorStatus(SyncStatusKind.Syncing) });
+        return located.Location;
+    }
+
+    private async Task CycleAsync(Consent consent, CancellationToken ct)
     {
         var config = settings.Load();
         if (config.Paused)
@@ -72,24 +140,44 @@ public sealed class SyncCoordinator(
             Publish(Current with { Status = new CoordinatorStatus(SyncStatusKind.Paused) });
             return;
         }
+        if (Locate() is not { } location) return;
 
-        var located = gateway.Locate();
-        if (located.Location is not { } location)
+        var db = gateway.Read(location);
+        var last = applied.Load();
+        if (last is null && !consent.HasFlag(Consent.MergeFirstSync))
         {
-            Publish(Current with { Status = new CoordinatorStatus(SyncStatusKind.JwLibraryNotFound, Message: NotFound(located.Problem)) });
+            // Primeira vez neste PC: se os dois lados têm registros diferentes, só o usuário decide.
+            var pulled = Take(await engine.SyncAsync(StudyState.Empty, StudyState.Empty, ct).ConfigureAwait(false));
+            var account = pulled.State;
+            if (db.State.Count > 0 && account.Count > 0 && DeviceState.CountDifferences(db.State, account) > 0)
+            {
+                Settle(new CoordinatorStatus(SyncStatusKind.FirstSyncConfirmation, LocalCount: db.State.Count, AccountCount: account.Count),
+                    pulled, moved: false);
+                return;
+            }
+        }
+
+        var baseline = last?.State ?? StudyState.Empty;
+        var guarded = !consent.HasFlag(Consent.Deletions);
+        if (guarded && MassDeletionGuard.Evaluate(baseline, db.State, last is not null && last.DbCreatedUtc != db.CreatedUtc) is { Tripped: true } sent)
+        {
+            Hold(location, sent, null);
             return;
         }
 
-        Publish(Current with { Status = new CoordinatorStatus(SyncStatusKind.Syncing) });
-        var db = gateway.Read(location);
-        var baseline = applied.Load()?.State ?? StudyState.Empty; // primeira vez neste PC: junta tudo
         var cursor = engine.Local.Cursor;
-        var result = await engine.SyncAsync(baseline, db.State, ct).ConfigureAwait(false);
+        var result = Take(await engine.SyncAsync(baseline, db.State, ct).ConfigureAwait(false));
         var moved = engine.Local.Cursor != cursor;
 
         var pending = DeviceState.CountDifferences(result.State, db.State);
         CoordinatorStatus? waiting = null;
-        if (pending > 0 && config.AskBeforeApplying && !applyNow)
+        if (pending > 0 && guarded && MassDeletionGuard.Evaluate(db.State, result.State, false) is { Tripped: true } received)
+        {
+            applied.Save(db.State, db.CreatedUtc);
+            Hold(location, received, result);
+            return;
+        }
+        if (pending > 0 && config.AskBeforeApplying && !consent.HasFlag(Consent.ApplyNow))
             waiting = new CoordinatorStatus(SyncStatusKind.WaitingForConfirmation, pending);
         else if (pending > 0 && process.IsRunning)
             waiting = new CoordinatorStatus(SyncStatusKind.WaitingForJwLibraryToClose, pending);
@@ -108,16 +196,33 @@ public sealed class SyncCoordinator(
 
         // O que está no banco agora já foi para a conta: é o "antes" do próximo ciclo.
         applied.Save(db.State, db.CreatedUtc);
-        Settle(waiting ?? (result.Conflicts.Count > 0
-            ? new CoordinatorStatus(SyncStatusKind.Conflicts, result.Conflicts.Count)
-            : new CoordinatorStatus(SyncStatusKind.Synced)), result, moved);
+        Settle(waiting ?? Outcome(result), result, moved);
         if (waiting?.Kind == SyncStatusKind.WaitingForJwLibraryToClose) WaitForJwLibraryExitRequested?.Invoke();
+    }
+
+    /// <summary>A trava disparou: um backup do banco ao entrar nesse estado, e nada sai nem é gravado até a confirmação.</summary>
+    private void Hold(JwLibraryLocation location, GuardVerdict verdict, SyncResult? result)
+    {
+        if (Current.Status.Kind != SyncStatusKind.MassDeletionGuard) gateway.Backup(location);
+        var status = new CoordinatorStatus(SyncStatusKind.MassDeletionGuard, verdict.Deletions, Guard: verdict);
+        if (result is null) Publish(Current with { Status = status });
+        else Settle(status, result, moved: false);
+    }
+
+    private static CoordinatorStatus Outcome(SyncResult result) => result.Conflicts.Count > 0
+        ? new CoordinatorStatus(SyncStatusKind.Conflicts, result.Conflicts.Count)
+        : new CoordinatorStatus(SyncStatusKind.Synced);
+
+    /// <summary>Guarda os aparelhos novos (até o usuário vê-los) e os pacotes pulados de cada resposta do motor.</summary>
+    private SyncResult Take(SyncResult result)
+    {
+        _newDevices = [.. _newDevices, .. result.NewDevices.Where(d => _newDevices.All(known => known.Id != d.Id))];
+        _skipped += result.SkippedPackages;
+        return result;
     }
 
     private void Settle(CoordinatorStatus status, SyncResult result, bool moved)
     {
-        _newDevices = [.. _newDevices, .. result.NewDevices.Where(d => _newDevices.All(known => known.Id != d.Id))];
-        _skipped += result.SkippedPackages;
         Publish(new CoordinatorSnapshot(status, moved ? time.GetUtcNow() : Current.LastSyncAt,
             result.Conflicts, _newDevices, _skipped, result.State.Count));
     }
