@@ -22,6 +22,12 @@ public partial class App : System.Windows.Application
     .Split('+')[0]
     ?? "0.0.0";
 
+    /// <summary>The sync server: <see cref="ClientAccount.DefaultServer"/>, unless the setting POOLSYNC_SERVER (an
+    /// environment variable) points at another one, such as the stand-in on this machine.</summary>
+    private static Uri Server { get; } = Environment.GetEnvironmentVariable("POOLSYNC_SERVER") is { Length: > 0 } url
+        ? new Uri(url)
+        : ClientAccount.DefaultServer;
+
     private readonly EventWaitHandle _showEvent;
     private readonly bool _background;
 
@@ -109,7 +115,7 @@ public partial class App : System.Windows.Application
         services.AddLogging(b => b
             .ClearProviders()
             .SetMinimumLevel(LogLevel.Information)
-            .AddProvider(new FileLoggerProvider(paths.LogsDir, TimeProvider.System, minimumLevel: LogLevel.Information)));
+            .AddProvider(new FileLoggerProvider(paths.LogsDir, TimeProvider.System, minimum: LogLevel.Information)));
 
         services.AddSingleton(paths);
         services.AddSingleton<PoolSync.Desktop.Updates.IUpdateService>(_ =>
@@ -121,7 +127,7 @@ public partial class App : System.Windows.Application
             new AccountFiles(paths.StateFile, [paths.AppliedFile]),
             PoolSync.Desktop.Account.PcAccount.ThisPc(),
             new HttpClientHandler(),
-            ClientAccount.DefaultServer,
+            Server,
             Version));
 
         services.AddSingleton(sp => new AppHost(
@@ -195,7 +201,7 @@ public partial class App : System.Windows.Application
             var account = sp.GetRequiredService<AppHost>().Account;
             var log = sp.GetRequiredService<ILoggerFactory>().CreateLogger("Aparelhos");
             var pairing = new PairingServices(
-                ct => account.Accounts.StartPairingAsync(ClientAccount.DefaultServer, ct),
+                ct => account.Accounts.StartPairingAsync(Server, ct),
                 (id, ct) => account.Accounts.WaitForClaimAsync(id, ct),
                 (qr, ct) => account.Accounts.ApprovePairingAsync(qr,
                     account.Credentials?.AccountKey ?? throw new InvalidOperationException("Nenhuma conta neste PC."), ct),
@@ -208,7 +214,7 @@ public partial class App : System.Windows.Application
                     text,
                     PoolSync.Windows.Resources.Strings.Devices_Remove_Confirm),
                 pairing,
-                onUnexpected: ex => log.LogError(ex, "Falha inesperada na página de aparelhos."));
+                unexpected: ex => log.LogError(ex, "Falha inesperada na página de aparelhos."));
         });
         services.AddSingleton<DevicesPage>();
 
@@ -410,6 +416,12 @@ public partial class App : System.Windows.Application
         }
     }
 
+    private void CloseUpdatingWindow()
+    {
+        _updatingWindow?.Close();
+        _updatingWindow = null;
+    }
+
     private void OnSignedOut()
     {
         _notifications?.Show(PoolSync.Windows.Resources.Strings.Status_SignedOut, PoolSync.Windows.Resources.Strings.StatusDetail_SignedOut);
@@ -461,7 +473,7 @@ public partial class App : System.Windows.Application
             locator.Locate,
             Random.Shared,
             notice: notice,
-            onUnexpected: ex => _errors?.Show(ex));
+            unexpected: ex => _errors?.Show(ex));
         viewModel.WordsConfirmed += () => SetRecoveryWordsConfirmed(true);
 
         var window = new OnboardingWindow(viewModel);

@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using PoolSync.Client.Account;
 using PoolSync.Client.Sync;
 using PoolSync.Core;
-using PoolSync.Core.Models;
 using PoolSync.Core.Sync;
 using PoolSync.Desktop;
 using PoolSync.Desktop.Db;
@@ -53,7 +52,7 @@ public sealed class AppHost
         _log = log; _post = post; _time = time ?? TimeProvider.System;
 
         _hostSnapshot = Snapshot(account.IsSignedIn
-            ? SyncStatusKind.Syncing : SyncStatusKind.Idle);
+            ? SyncStatusKind.Syncing : SyncStatusKind.NotConfigured);
         account.SignedOut += BeginSignOut;
     }
 
@@ -271,10 +270,10 @@ public sealed class AppHost
             {
                 _log.LogError(ex, "Falha ao abrir a sincronização; nova tentativa em {Seconds} s.",
                     BootstrapRetry.TotalSeconds);
-                PublishHost(new CoordinatorSnapshot
+                PublishHost(CoordinatorSnapshot.Initial with
                 {
                     Status = new CoordinatorStatus(SyncStatusKind.Error,
-                        DetailText: Strings.StatusDetail_BootstrapFailed)
+                        Message: Strings.StatusDetail_BootstrapFailed)
                 });
                 if (!reported)
                 {
@@ -344,7 +343,7 @@ public sealed class AppHost
         try
         {
             await StopSyncAsync().ConfigureAwait(true);
-            await Account.SignOutAsync().ConfigureAwait(true);
+            await Account.SignOutAsync(CancellationToken.None).ConfigureAwait(true);
         }
         catch (Exception)
         {
@@ -421,14 +420,14 @@ public sealed class AppHost
     }
 
     UpdateProgress RestingState() => _updates is { ReadyToApply: true } ready
-        ? new UpdateProgress(UpdatePhase.ReadyToRestart, 100, ready.ReadyVersion)
+        ? new UpdateProgress(UpdatePhase.Ready, 100, ready.ReadyVersion)
         : default;
 
     public async Task<UpdateCheckOutcome> CheckUpdatesNowAsync(CancellationToken ct = default)
     {
         var updates = _updates;
         if (updates is not { IsInstalled: true })
-            return new UpdateCheckOutcome(UpdateCheckStatus.Unsupported);
+            return new UpdateCheckOutcome(UpdateCheckStatus.NotInstalled);
 
         await _updateGate.WaitAsync(ct).ConfigureAwait(false);
         try
@@ -440,11 +439,11 @@ public sealed class AppHost
             if (!await updates.CheckAndDownloadAsync(progress, ct).ConfigureAwait(false))
             {
                 PublishUpdateState(default);
-                return new UpdateCheckOutcome(UpdateCheckStatus.NoUpdate);
+                return new UpdateCheckOutcome(UpdateCheckStatus.UpToDate);
             }
 
             var version = updates.ReadyVersion ?? "";
-            PublishUpdateState(new UpdateProgress(UpdatePhase.ReadyToRestart, 100, version));
+            PublishUpdateState(new UpdateProgress(UpdatePhase.Ready, 100, version));
             if (_announcedVersion != version)
             {
                 _announcedVersion = version;

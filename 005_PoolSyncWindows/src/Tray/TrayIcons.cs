@@ -11,14 +11,13 @@ public static class TrayIcons
     {
         SyncStatusKind.Synced => "synced",
         SyncStatusKind.Syncing => "syncing",
-        SyncStatusKind.WaitingForJwLibrary or
+        SyncStatusKind.WaitingForJwLibraryToClose or
             SyncStatusKind.WaitingForConfirmation or
             SyncStatusKind.FirstSyncConfirmation => "waiting",
-        SyncStatusKind.Conflicts or SyncStatusKind.Guard => "attention",
+        SyncStatusKind.Conflicts or SyncStatusKind.MassDeletionGuard => "attention",
         SyncStatusKind.Paused => "paused",
         SyncStatusKind.Offline or
             SyncStatusKind.SignedOut or
-            SyncStatusKind.WifiOnly or
             SyncStatusKind.JwLibraryNotFound or
             SyncStatusKind.UpdateRequired or
             SyncStatusKind.Error or

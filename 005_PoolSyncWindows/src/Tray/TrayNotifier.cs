@@ -10,10 +10,10 @@ public sealed class TrayNotifier
     /// Statuses announced once when they are entered. 14 (design/18) is a user fix: say what happened.
     private static readonly SyncStatusKind[] Announced =
     [
-        SyncStatusKind.WaitingForJwLibrary,
+        SyncStatusKind.WaitingForJwLibraryToClose,
         SyncStatusKind.UpdateRequired,
         SyncStatusKind.AccountFull,
-        SyncStatusKind.Guard,
+        SyncStatusKind.MassDeletionGuard,
     ];
 
     private readonly HashSet<Guid> _devicesShown = new();
@@ -48,8 +48,8 @@ public sealed class TrayNotifier
             StatusText.For(snapshot).Title,
             snapshot.Status.Kind switch
             {
-                SyncStatusKind.WaitingForJwLibrary => Strings.Notify_Waiting_Text,
-                SyncStatusKind.Guard => Strings.Notify_MassDeletion_Text,
+                SyncStatusKind.WaitingForJwLibraryToClose => Strings.Notify_Waiting_Text,
+                SyncStatusKind.MassDeletionGuard => Strings.Notify_MassDeletion_Text,
                 SyncStatusKind.AccountFull => Strings.StatusDetail_AccountFull,
                 _ => Strings.Notify_UpdateRequired_Text,
             }));

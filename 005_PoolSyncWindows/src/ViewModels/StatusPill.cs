@@ -12,15 +12,15 @@ public static class StatusPill
         {
             SyncStatusKind.Synced => (Strings.Pill_Synced, PillTone.Green),
             SyncStatusKind.Syncing => (Strings.Pill_Syncing, PillTone.Blue),
-            SyncStatusKind.WaitingForJwLibrary or
+            SyncStatusKind.WaitingForJwLibraryToClose or
                 SyncStatusKind.WaitingForConfirmation or
                 SyncStatusKind.FirstSyncConfirmation => (Strings.Pill_Waiting, PillTone.Orange),
             SyncStatusKind.Conflicts => (StatusText.Count("Pill_Conflicts", status.PendingChanges), PillTone.Amber),
-            SyncStatusKind.Guard => (Strings.Pill_Guard, PillTone.Amber),
+            SyncStatusKind.MassDeletionGuard => (Strings.Pill_Guard, PillTone.Amber),
             SyncStatusKind.Paused => (Strings.Pill_Paused, PillTone.Gray),
             SyncStatusKind.Offline => (Strings.Pill_Offline, PillTone.Red),
             SyncStatusKind.SignedOut or
-                SyncStatusKind.WifiOnly => (Strings.Pill_SignedOut, PillTone.Gray),
+                SyncStatusKind.NotConfigured => (Strings.Pill_SignedOut, PillTone.Gray),
             SyncStatusKind.JwLibraryNotFound => (Strings.Pill_JwLibraryNotFound, PillTone.Orange),
             SyncStatusKind.UpdateRequired => (Strings.Pill_UpdateRequired, PillTone.Red),
             SyncStatusKind.Error => (Strings.Pill_Error, PillTone.Red),

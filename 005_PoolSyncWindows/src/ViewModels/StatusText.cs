@@ -23,7 +23,7 @@ public static class StatusText
         var status = snapshot.Status;
         var title = status.Kind switch
         {
-            SyncStatusKind.WaitingForJwLibrary => Count("Status_WaitingForJwLibraryToClose", status.PendingChanges),
+            SyncStatusKind.WaitingForJwLibraryToClose => Count("Status_WaitingForJwLibraryToClose", status.PendingChanges),
             SyncStatusKind.WaitingForConfirmation => Count("Status_WaitingForConfirmation", status.PendingChanges),
             SyncStatusKind.Conflicts => Count("Status_Conflicts", status.PendingChanges),
             SyncStatusKind.FirstSyncConfirmation => Format(Strings.Status_FirstSyncConfirmation, status.LocalCount, status.AccountCount),

@@ -266,7 +266,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
     {
         var locate = _locate();
         JwProblem = locate.Problem;
-        Step = locate.Problem == null ? OnboardingStep.Done : OnboardingStep.FindBase;
+        Step = locate.Problem == null ? OnboardingStep.Done : OnboardingStep.FindJwLibrary;
     }
 
     /// <summary>Любое из сетевых действий выше — Busy на время вызова,

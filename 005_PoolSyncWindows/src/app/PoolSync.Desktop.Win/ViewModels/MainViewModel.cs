@@ -27,11 +27,11 @@ public sealed partial class MainViewModel : ObservableObject
     public MainViewModel(string version)
     {
         Version = version;
-        _pillText = StatusPill.For(CoordinatorSnapshot.Initial).label;
+        _pillText = StatusPill.For(CoordinatorSnapshot.Initial).Text;
         _pillTooltip = StatusPill.Tooltip(CoordinatorSnapshot.Initial);
         _pillDot = Dot(PillTone.Blue);
         _pillBackground = Tint(PillTone.Blue);
-        PillKind = SyncStatusKind.Starting;
+        PillKind = SyncStatusKind.Syncing;
     }
 
     public string AppTitle => Strings.App_Name;

@@ -70,7 +70,7 @@ public sealed class ErrorReporter
             MessageBox box = new()
             {
                 Title = Strings.Error_Title,
-                Content = Strings.Error_Text,
+                Content = string.Format(CultureInfo.InvariantCulture, Strings.Error_Text, report),
                 PrimaryButtonText = Strings.Error_CopyReport,
                 CloseButtonText = Strings.Dialog_Close,
                 // O erro pode chegar com a UI escondida no tray; a janela tem de se fazer ver.

@@ -65,10 +65,10 @@ public sealed partial class HomeViewModel : ObservableObject
             snapshot.LastSyncAt is { } at ? at.ToLocalTime().ToString("g", StatusText.Culture) : Strings.Home_NeverSynced);
         ItemCount = StatusText.Count("Home_ItemCount", snapshot.RecordCount);
 
-        ShowFirstSync = kind == SyncStatusKind.AwaitingFirstSyncConfirmation;
-        ShowMassDeletion = kind == SyncStatusKind.PolicyGuardRequiresConfirmation;
+        ShowFirstSync = kind == SyncStatusKind.FirstSyncConfirmation;
+        ShowMassDeletion = kind == SyncStatusKind.MassDeletionGuard;
         MassDeletionText = StatusText.GuardSummary(snapshot.Status.Guard);
-        ShowApplyNow = kind == SyncStatusKind.PendingApplyWhenClosed;
+        ShowApplyNow = kind == SyncStatusKind.WaitingForConfirmation;
 
         ShowNewDevices = snapshot.NewDevices.Count > 0;
         NewDevicesText = string.Join(Environment.NewLine,
