@@ -49,6 +49,7 @@ public class DecisionTests : TwoPcs
         var held = a.Coordinator.Current.Status;
         Assert.Equal(SyncStatusKind.MassDeletionGuard, held.Kind);
         Assert.Equal(6, held.Guard!.DeletedByType[RecordType.Highlight]);
+        await a.SyncAsync();
         Assert.Equal(backups + 1, Directory.GetFiles(a.Paths.BackupsDir).Length);
         await b.SyncAsync();
         Assert.Equal(6, b.Study.Count);

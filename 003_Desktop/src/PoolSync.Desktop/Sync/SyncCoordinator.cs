@@ -134,6 +134,7 @@ public sealed class SyncCoordinator(
 
     private async Task CycleAsync(Consent consent, CancellationToken ct)
     {
+        var held = Current.Status.Kind == SyncStatusKind.MassDeletionGuard;
         var config = settings.Load();
         if (config.Paused)
         {
@@ -161,7 +162,7 @@ public sealed class SyncCoordinator(
         var guarded = !consent.HasFlag(Consent.Deletions);
         if (guarded && MassDeletionGuard.Evaluate(baseline, db.State, last is not null && last.DbCreatedUtc != db.CreatedUtc) is { Tripped: true } sent)
         {
-            Hold(location, sent, null);
+            Hold(location, sent, null, held);
             return;
         }
 
@@ -174,7 +175,7 @@ public sealed class SyncCoordinator(
         if (pending > 0 && guarded && MassDeletionGuard.Evaluate(db.State, result.State, false) is { Tripped: true } received)
         {
             applied.Save(db.State, db.CreatedUtc);
-            Hold(location, received, result);
+            Hold(location, received, result, held);
             return;
         }
         if (pending > 0 && config.AskBeforeApplying && !consent.HasFlag(Consent.ApplyNow))
@@ -201,9 +202,9 @@ public sealed class SyncCoordinator(
     }
 
     /// <summary>A trava disparou: um backup do banco ao entrar nesse estado, e nada sai nem é gravado até a confirmação.</summary>
-    private void Hold(JwLibraryLocation location, GuardVerdict verdict, SyncResult? result)
+    private void Hold(JwLibraryLocation location, GuardVerdict verdict, SyncResult? result, bool alreadyHeld)
     {
-        if (Current.Status.Kind != SyncStatusKind.MassDeletionGuard) gateway.Backup(location);
+        if (!alreadyHeld) gateway.Backup(location);
         var status = new CoordinatorStatus(SyncStatusKind.MassDeletionGuard, verdict.Deletions, Guard: verdict);
         if (result is null) Publish(Current with { Status = status });
         else Settle(status, result, moved: false);
