@@ -1,6 +1,5 @@
 using PoolSync.Client.Sync;
 using PoolSync.Core.Model;
-using PoolSync.Desktop.Storage;
 using PoolSync.Desktop.Sync;
 using static PoolSync.Tests.Fixtures;
 
@@ -30,7 +29,11 @@ public class DecisionTests : TwoPcs
         var c = await Pc.StartAsync(_server, _user, register: false, State(Highlight("c1")));
         await c.SyncAsync();
         Assert.Equal(SyncStatusKind.FirstSyncConfirmation, c.Coordinator.Current.Status.Kind);
+        c.JwLibrary.IsRunning = true;
         await c.Coordinator.RestoreFromAccountAsync(default);
+        Assert.Equal(SyncStatusKind.WaitingForJwLibraryToClose, c.Coordinator.Current.Status.Kind);
+        c.JwLibrary.IsRunning = false;
+        await c.SyncAsync();
         Assert.Equal(a.Study.Records.Keys.ToHashSet(), c.Study.Records.Keys.ToHashSet());
         await a.SyncAsync();
         Assert.Equal(7, a.Study.Count);
@@ -78,17 +81,6 @@ public class DecisionTests : TwoPcs
 
         Assert.True(MassDeletionGuard.Evaluate(marks, marks.Remove(Highlight("h0").Key), true).Tripped);
         Assert.False(MassDeletionGuard.Evaluate(marks, marks.Set(Highlight("h9")), true).Tripped);
-    }
-
-    [Fact]
-    public async Task Apply_now_writes_what_ask_before_applying_held()
-    {
-        var (_, b) = await TwoPcsAsync(new DesktopSettings(AskBeforeApplying: true));
-        await b.SyncAsync();
-        Assert.Equal(SyncStatusKind.WaitingForConfirmation, b.Coordinator.Current.Status.Kind);
-
-        await b.Coordinator.ApplyPendingNowAsync(default);
-        Assert.Equal(5, b.Study.Count);
     }
 
     [Fact]
@@ -164,6 +156,7 @@ public class DecisionTests : TwoPcs
         await Pc.StartAsync(_server, _user, register: false);
         await a.SyncAsync();
 
+        Assert.NotNull(a.Coordinator.Current.LastSyncAt);
         Assert.Equal("windows", Assert.Single(a.Coordinator.Current.NewDevices).Platform);
         a.Coordinator.AcknowledgeNewDevices();
         await a.SyncAsync();

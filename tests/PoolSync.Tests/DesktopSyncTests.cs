@@ -74,6 +74,9 @@ public class DesktopSyncTests : TwoPcs
         var ring = new BackupRing(b.Paths, TimeProvider.System);
         for (var i = 0; i < 11; i++) ring.Save(b.Locator.Locate().Location!);
         Assert.Equal(10, ring.List().Count);
+        b.Paths.ClearLocalData();
+        Assert.Equal(10, ring.List().Count);
+        Assert.False(File.Exists(b.Paths.AppliedFile));
     }
 
     [Fact]

@@ -24,12 +24,12 @@ public sealed class DesktopPaths(string root)
             Directory.CreateDirectory(dir);
     }
 
-    /// <summary>Apaga tudo o que o PoolSync guardou neste PC. Devolve quantos itens não puderam ser apagados.</summary>
+    /// <summary>Apaga tudo o que o PoolSync guardou neste PC, menos os backups. Devolve quantos itens não puderam ser apagados.</summary>
     public int ClearLocalData()
     {
         if (!Directory.Exists(Root)) return 0;
         var failed = 0;
-        foreach (var entry in Directory.EnumerateFileSystemEntries(Root))
+        foreach (var entry in Directory.EnumerateFileSystemEntries(Root).Where(e => e != BackupsDir))
         {
             try
             {

@@ -27,6 +27,7 @@ public sealed class SyncCoordinator(
     private CoordinatorSnapshot _current = CoordinatorSnapshot.Initial;
     private IReadOnlyList<DeviceDto> _newDevices = [];
     private int _skipped;
+    private bool _restoring;
 
     public CoordinatorSnapshot Current => Volatile.Read(ref _current);
 
@@ -61,14 +62,21 @@ public sealed class SyncCoordinator(
     }, ct);
 
     /// <summary>O estudo da conta substitui o deste JW Library; nada daqui sobe.</summary>
+    /// <summary>Com o JW Library aberto, fica guardada e é o ciclo que roda quando ele fechar.</summary>
     public Task RestoreFromAccountAsync(CancellationToken ct) => RunAsync(async c =>
     {
-        if (Locate() is not { } location) return;
-        var result = Take(await engine.SyncAsync(StudyState.Empty, StudyState.Empty, c).ConfigureAwait(false));
-        var db = gateway.Write(location, result.State);
-        applied.Save(db.State, db.CreatedUtc);
-        Settle(Outcome(result), result, moved: true);
+        _restoring = true;
+        if (Locate() is { } location) await RestoreAsync(location, c).ConfigureAwait(false);
     }, ct);
+
+    private async Task RestoreAsync(JwLibraryLocation location, CancellationToken ct)
+    {
+        var result = Take(await engine.SyncAsync(StudyState.Empty, StudyState.Empty, ct).ConfigureAwait(false));
+        var db = gateway.Write(location, result.State);
+        _restoring = false;
+        applied.Save(db.State, db.CreatedUtc);
+        Settle(Outcome(result), result);
+    }
 
     /// <summary>Os aparelhos novos já foram vistos: saem do aviso.</summary>
     public void AcknowledgeNewDevices()
@@ -142,6 +150,11 @@ public sealed class SyncCoordinator(
             return;
         }
         if (Locate() is not { } location) return;
+        if (_restoring)
+        {
+            await RestoreAsync(location, ct).ConfigureAwait(false);
+            return;
+        }
 
         var db = gateway.Read(location);
         var last = applied.Load();
@@ -153,7 +166,7 @@ public sealed class SyncCoordinator(
             if (db.State.Count > 0 && account.Count > 0 && DeviceState.CountDifferences(db.State, account) > 0)
             {
                 Settle(new CoordinatorStatus(SyncStatusKind.FirstSyncConfirmation, LocalCount: db.State.Count, AccountCount: account.Count),
-                    pulled, moved: false);
+                    pulled);
                 return;
             }
         }
@@ -166,9 +179,7 @@ public sealed class SyncCoordinator(
             return;
         }
 
-        var cursor = engine.Local.Cursor;
         var result = Take(await engine.SyncAsync(baseline, db.State, ct).ConfigureAwait(false));
-        var moved = engine.Local.Cursor != cursor;
 
         var pending = DeviceState.CountDifferences(result.State, db.State);
         CoordinatorStatus? waiting = null;
@@ -187,7 +198,6 @@ public sealed class SyncCoordinator(
             try
             {
                 db = gateway.Write(location, result.State);
-                moved = true;
             }
             catch (JwLibraryOpenException)
             {
@@ -197,7 +207,7 @@ public sealed class SyncCoordinator(
 
         // O que está no banco agora já foi para a conta: é o "antes" do próximo ciclo.
         applied.Save(db.State, db.CreatedUtc);
-        Settle(waiting ?? Outcome(result), result, moved);
+        Settle(waiting ?? Outcome(result), result);
         if (waiting?.Kind == SyncStatusKind.WaitingForJwLibraryToClose) WaitForJwLibraryExitRequested?.Invoke();
     }
 
@@ -207,7 +217,7 @@ public sealed class SyncCoordinator(
         if (!alreadyHeld) gateway.Backup(location);
         var status = new CoordinatorStatus(SyncStatusKind.MassDeletionGuard, verdict.Deletions, Guard: verdict);
         if (result is null) Publish(Current with { Status = status });
-        else Settle(status, result, moved: false);
+        else Settle(status, result);
     }
 
     private static CoordinatorStatus Outcome(SyncResult result) => result.Conflicts.Count > 0
@@ -222,9 +232,10 @@ public sealed class SyncCoordinator(
         return result;
     }
 
-    private void Settle(CoordinatorStatus status, SyncResult result, bool moved)
+    private void Settle(CoordinatorStatus status, SyncResult result)
     {
-        Publish(new CoordinatorSnapshot(status, moved ? time.GetUtcNow() : Current.LastSyncAt,
+        var exchanged = status.Kind is SyncStatusKind.Synced or SyncStatusKind.Conflicts;
+        Publish(new CoordinatorSnapshot(status, exchanged ? time.GetUtcNow() : Current.LastSyncAt,
             result.Conflicts, _newDevices, _skipped, result.State.Count));
     }
 
