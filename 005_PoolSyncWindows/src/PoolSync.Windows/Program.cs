@@ -22,6 +22,8 @@ public static class Program
 
         // --background is how Windows starts it at sign-in (AutoStart): the tray only, no window.
         var app = new App(showEvent, args.Contains("--background"));
+        // A tray program: closing its windows doesn't end it; ExitApp does.
+        app.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
         return app.Run();
     }
 }

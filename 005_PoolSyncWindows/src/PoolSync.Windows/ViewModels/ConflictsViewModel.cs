@@ -53,6 +53,7 @@ public sealed partial class ConflictsViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadAsync()
     {
+        Error = null;
         try
         {
             var devices = await _devices(CancellationToken.None).ConfigureAwait(true);

@@ -5,11 +5,14 @@ using PoolSync.Windows.Services;
 
 namespace PoolSync.Windows.Views;
 
-/// <summary>Visible when the bound value (a step, a state, a bool) reads as the converter parameter.</summary>
+/// <summary>Visible when the bound value (a step, a state, a bool) reads as the converter parameter; true for a bool target.</summary>
 public sealed class VisibleWhen : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => string.Equals(value?.ToString(), parameter as string, StringComparison.Ordinal) ? Visibility.Visible : Visibility.Collapsed;
+    {
+        var match = string.Equals(value?.ToString(), parameter as string, StringComparison.Ordinal);
+        return targetType == typeof(bool) ? match : match ? Visibility.Visible : Visibility.Collapsed;
+    }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => Binding.DoNothing;
 }
