@@ -61,8 +61,8 @@ public sealed class SyncCoordinator(
         return CycleAsync(Consent.None, c);
     }, ct);
 
-    /// <summary>O estudo da conta substitui o deste JW Library; nada daqui sobe.</summary>
-    /// <summary>Com o JW Library aberto, fica guardada e é o ciclo que roda quando ele fechar.</summary>
+    /// <summary>O estudo da conta substitui o deste JW Library; nada daqui sobe. Com o JW Library aberto, fica
+    /// guardada e é o ciclo que roda quando ele fechar.</summary>
     public Task RestoreFromAccountAsync(CancellationToken ct) => RunAsync(async c =>
     {
         _restoring = true;
