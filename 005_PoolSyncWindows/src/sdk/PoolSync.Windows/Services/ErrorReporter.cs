@@ -42,7 +42,8 @@ public sealed class ErrorReporter
         this._open = true;
         try
         {
-            _ = this.ShowAsync(BuildReport(this._version, this._currentKind(), ex));
+            string report = BuildReport(this._version, this._currentKind(), ex);
+            _ = System.Windows.Application.Current.Dispatcher.InvokeAsync(() => this.ShowAsync(report));
         }
         catch (Exception e)
         {
