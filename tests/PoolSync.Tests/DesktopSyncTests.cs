@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using PoolSync.Core.Db;
+using PoolSync.Core.Format;
 using PoolSync.Core.Model;
 using PoolSync.Desktop.Db;
 using PoolSync.Desktop.Storage;
@@ -70,6 +71,13 @@ public class DesktopSyncTests : TwoPcs
         ZipFile.ExtractToDirectory(backup, dir);
         Assert.True(File.Exists(Path.Combine(dir, "manifest.json")));
         Assert.Equal(0, StudyReader.Read(Path.Combine(dir, "userData.db")).Count);
+
+        var target = Path.Combine(TempDir(), "again.jwlibrary");
+        var broken = new ExtractedBackup(dir, new JwlManifest("PoolSync Library", "", 1, 0,
+            new UserDataBackupInfo("", "", "userData.db", "", 0)), Path.Combine(dir, "userData.db"), ["missing"]);
+        Assert.ThrowsAny<IOException>(() => JwlBackup.Create(target, broken, broken.DatabasePath, "PC", default));
+        JwlBackup.Create(target, broken with { UserMarkups = [] }, broken.DatabasePath, "PC", default);
+        Assert.True(File.Exists(target));
 
         var ring = new BackupRing(b.Paths, TimeProvider.System);
         for (var i = 0; i < 11; i++) ring.Save(b.Locator.Locate().Location!);

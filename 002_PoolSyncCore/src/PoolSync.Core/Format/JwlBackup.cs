@@ -39,6 +39,7 @@ public static class JwlBackup
         };
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
         var tmp = file + ".tmp";
+        File.Delete(tmp); // o que sobrou de uma gravação interrompida: o modo Create recusa um arquivo existente
         using (var zip = ZipFile.Open(tmp, ZipArchiveMode.Create))
         {
             using (var entry = zip.CreateEntry("manifest.json").Open())
