@@ -54,7 +54,7 @@ public sealed record StorageUsage(long UsedBytes, long QuotaBytes)
     public static string FormatBytes(long bytes)
     {
         if (bytes <= 0) return "0 MB";
-        if (bytes > Gb) return ((double)bytes / Gb).ToString("0.0", Culture) + " GB";
+        if (bytes >= Gb) return ((double)bytes / Gb).ToString("0.0", Culture) + " GB";
         var megabytes = bytes / Mb;
         return (Math.Round(megabytes, 1, MidpointRounding.AwayFromZero) >= 10
                 ? megabytes.ToString("0", Culture)
