@@ -371,7 +371,7 @@ public sealed class SyncEngine
     }
 
     private static SyncServerException InvalidResponse() =>
-        new("invalid_request", "Resposta inválida do servidor.", MaxOperationsPerChangeset);
+        new("invalid_request", "Resposta inválida do servidor.", 200);
 
     private void Save()
     {
