@@ -112,7 +112,7 @@ public static class StudyWriter
         var ids = new Dictionary<string, long>();
         foreach (var tag in state.OfType<Tag>().OrderBy(t => t.Key.Value, StringComparer.Ordinal))
         {
-            if (tag.Type is not (0 or 1))
+            if (tag.Type is not (TagType.Plain or TagType.Tag))
                 throw new InvalidDatabaseException(
                     $"Tag com Type {tag.Type} não é uma tag de estudo (só Type 0 ou 1 são sincronizados).");
             if (string.IsNullOrEmpty(tag.Name)) throw new InvalidDatabaseException("Tag de estudo com nome vazio.");

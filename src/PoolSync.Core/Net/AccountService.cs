@@ -23,9 +23,6 @@ public sealed class AccountService(SyncClient client, Argon2Parameters? argon = 
 {
     public const int MinPasswordLength = 10;
 
-    private const int MaxArgonMemoryKiB = 262144;
-    private const int MaxArgonPasses = 10;
-
     private readonly Argon2Parameters _argon = argon ?? PasswordKeys.DefaultParameters;
 
     /// <summary>Usuário canônico (minúsculo); lança <see cref="InvalidAccountInputException"/> se inválido — delega o shape ao <c>Usernames</c> do protocolo.</summary>
@@ -38,7 +35,7 @@ public sealed class AccountService(SyncClient client, Argon2Parameters? argon = 
         var user = NormalizeUsername(username);
         RequirePassword(password);
 
-        var salt = RandomNumberGenerator.GetBytes(16);
+        var salt = RandomNumberGenerator.GetBytes(PasswordKeys.SaltSize);
         var keys = PasswordKeys.Derive(password, salt, _argon);
         var accountKey = AccountKey.Generate();
         var words = RecoveryPhrase.Generate(language);
@@ -77,7 +74,7 @@ public sealed class AccountService(SyncClient client, Argon2Parameters? argon = 
         if (start?.RecoveryToken == null || start.RecoveryWrappedAccountKey == null) throw InvalidResponse();
 
         var accountKey = AccountKey.Unwrap(recovery.WrapKey, start.RecoveryWrappedAccountKey);
-        var salt = RandomNumberGenerator.GetBytes(16);
+        var salt = RandomNumberGenerator.GetBytes(PasswordKeys.SaltSize);
         var keys = PasswordKeys.Derive(newPassword, salt, _argon);
         var session = RequireResponse(await client.RecoverFinishAsync(new RecoverFinishRequest(
             start.RecoveryToken, salt, ToDto(_argon), keys.AuthKey, AccountKey.Wrap(keys.WrapKey, accountKey), device), ct));
@@ -90,7 +87,7 @@ public sealed class AccountService(SyncClient client, Argon2Parameters? argon = 
         RequirePassword(newPassword);
         ValidatePasswordInput(currentPassword);
         var current = await DeriveForUserAsync(user, currentPassword, ct);
-        var salt = RandomNumberGenerator.GetBytes(16);
+        var salt = RandomNumberGenerator.GetBytes(PasswordKeys.SaltSize);
         var next = PasswordKeys.Derive(newPassword, salt, _argon);
         await client.ChangePasswordAsync(new ChangePasswordRequest(current.AuthKey, salt, ToDto(_argon), next.AuthKey,
             AccountKey.Wrap(next.WrapKey, accountKey)), ct);
@@ -186,9 +183,9 @@ public sealed class AccountService(SyncClient client, Argon2Parameters? argon = 
     private void ValidatePrelogin(PreloginResponse prelogin)
     {
         var argon = prelogin?.Argon;
-        if (prelogin?.Salt == null || prelogin.Salt.Length != 16 || argon == null ||
-            argon.Parallelism != 1 || argon.MemoryKiB < _argon.MemorySize || argon.Passes < _argon.NumberOfPasses ||
-            argon.MemoryKiB > MaxArgonMemoryKiB || argon.Passes > MaxArgonPasses)
+        if (prelogin?.Salt == null || prelogin.Salt.Length != ArgonLimits.SaltSize || argon == null ||
+            argon.Parallelism != ArgonLimits.Parallelism || argon.MemoryKiB < _argon.MemorySize || argon.Passes < _argon.NumberOfPasses ||
+            argon.MemoryKiB > ArgonLimits.MaxMemoryKiB || argon.Passes > ArgonLimits.MaxPasses)
             throw new PoolSyncCryptoException("O servidor enviou parâmetros de senha inseguros ou inválidos.");
     }
 

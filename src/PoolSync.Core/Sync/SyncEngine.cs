@@ -253,7 +253,7 @@ public sealed class SyncEngine
     {
         var cs = new Changeset(Guid.NewGuid(), chunk);
         var blob = ChangesetCodec.Seal(_accountKey, cs);
-        if (blob.Length <= 1024 * 1024)
+        if (blob.Length <= ApiLimits.MaxChangesetBytes)
         {
             items.Add(new OutboxItem(cs.Id, blob));
             return;
@@ -280,7 +280,7 @@ public sealed class SyncEngine
     {
         while (true)
         {
-            var page = await _api.GetChangesetsAsync(_local.Cursor, 500, ct).ConfigureAwait(false);
+            var page = await _api.GetChangesetsAsync(_local.Cursor, ApiLimits.PageLimit, ct).ConfigureAwait(false);
             if (page?.Items is null || page.Items.Any(i => i is null) || (page.HasMore && page.Items.Count == 0))
                 throw InvalidResponse();
 
@@ -330,7 +330,7 @@ public sealed class SyncEngine
         var snapshot = new Snapshot(Guid.NewGuid(), _local.Cursor,
             SyncStateDto.From(_sync, vetCore: false));
         var blob = SnapshotCodec.Seal(_accountKey, snapshot);
-        if (blob.Length > 64 * 1024 * 1024)
+        if (blob.Length > ApiLimits.MaxSnapshotBytes)
         {
             _local = _local with { SnapshotRetryAfterSeq = _local.Cursor + _snapshotEvery };
             return;

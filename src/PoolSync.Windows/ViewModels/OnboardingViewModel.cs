@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PoolSync.Core;
+using PoolSync.Core.Net;
 using PoolSync.Desktop.JwLibrary;
 using PoolSync.Protocol;
 using PoolSync.Windows.Resources;
@@ -20,7 +21,7 @@ namespace PoolSync.Windows.ViewModels;
 public sealed partial class OnboardingViewModel : ObservableObject
 {
     public const int AskedWordCount = 3;
-    private const int WordCount = 24;
+    private const int WordCount = Core.Recovery.RecoveryPhrase.WordCount;
     private const int WordColumns = 4;
     private const string StoreUri = "ms-windows-store://pdp/?productid=9WZDNCRFJ3TV";
 
@@ -318,9 +319,9 @@ public sealed partial class OnboardingViewModel : ObservableObject
     /// совпадение с повтором.</summary>
     private bool ValidateNewPassword()
     {
-        if (Password.Length < 10)
+        if (Password.Length < AccountService.MinPasswordLength)
         {
-            Error = StatusText.Format(Strings.Onboarding_Error_PasswordShort, 10);
+            Error = StatusText.Format(Strings.Onboarding_Error_PasswordShort, AccountService.MinPasswordLength);
             return false;
         }
         if (Password != PasswordConfirm)
