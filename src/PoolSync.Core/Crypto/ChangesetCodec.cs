@@ -8,7 +8,7 @@ public sealed record Changeset(Guid Id, IReadOnlyList<Operation> Operations, int
 
 public static class ChangesetCodec
 {
-    public const string AssociatedDataLabel = "poolsync/changeset/v1";
+    public const string AssociatedDataLabel = AssociatedData.Changeset;
 
     public static byte[] Seal(byte[] accountKey, Changeset changeset)
     {

@@ -15,11 +15,11 @@ public static class SnapshotCodec
     public static byte[] Seal(byte[] accountKey, Snapshot snapshot)
         => SecretBox.Seal(accountKey,
             JsonSerializer.SerializeToUtf8Bytes(snapshot, PoolSyncJson.Options),
-            AssociatedData.For("poolsync/snapshot/v1", snapshot.Id));
+            AssociatedData.For(AssociatedData.Snapshot, snapshot.Id));
 
     public static Snapshot Open(byte[] accountKey, Guid id, long upToSeq, byte[] sealedBox)
     {
-        var bytes = SecretBox.Open(accountKey, sealedBox, AssociatedData.For("poolsync/snapshot/v1", id));
+        var bytes = SecretBox.Open(accountKey, sealedBox, AssociatedData.For(AssociatedData.Snapshot, id));
         // valida o format ANTES da desserialização tipada.
         PayloadFormat.CheckRaw(bytes);
         Snapshot? snapshot;

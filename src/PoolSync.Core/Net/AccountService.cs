@@ -119,8 +119,8 @@ public sealed class AccountService(SyncClient client, Argon2Parameters? argon = 
             var status = await client.GetPairingStatusAsync(pairingId, ct);
             switch (status.Status)
             {
-                case "claimed": return status.DeviceName;
-                case "pending": break;
+                case PairingStatus.Claimed: return status.DeviceName;
+                case PairingStatus.Pending: break;
                 default: return null; // expirado/recusado/inexistente
             }
 
@@ -152,9 +152,9 @@ public sealed class AccountService(SyncClient client, Argon2Parameters? argon = 
             var result = await client.GetPairingResultAsync(qr.PairingId, new PairingResultRequest(proof, claimToken), ct);
             switch (result.Status)
             {
-                case "pending": break;
-                case "claimed": break; // aguardando aprovação no aparelho logado
-                case "done":
+                case PairingStatus.Pending: break;
+                case PairingStatus.Claimed: break; // aguardando aprovação no aparelho logado
+                case PairingStatus.Done:
                     if (result.Session != null && result.SealedAccountKey != null)
                     {
                         var accountKey = qr.Secret.OpenAccountKey(result.SealedAccountKey, qr.PairingId);
@@ -189,9 +189,9 @@ public sealed class AccountService(SyncClient client, Argon2Parameters? argon = 
             throw new PoolSyncCryptoException("O servidor enviou parâmetros de senha inseguros ou inválidos.");
     }
 
-    private static SyncServerException InvalidResponse() => new("invalid_request", "Resposta inválida do servidor.", 200);
+    private static SyncServerException InvalidResponse() => new(ErrorCodes.InvalidRequest, "Resposta inválida do servidor.", 200);
 
-    private static SyncServerException PairingExpired() => new("pairing_expired", "Código expirado ou recusado — gere outro.", 410);
+    private static SyncServerException PairingExpired() => new(ErrorCodes.PairingExpired, "Código expirado ou recusado — gere outro.", 410);
 
     private static Session RequireResponse(Session? session) => session ?? throw InvalidResponse();
 

@@ -38,28 +38,28 @@ public sealed class SyncClient : ISyncApi
     }
 
     public Task<MetaResponse> GetMetaAsync(CancellationToken ct)
-        => GetAsync<MetaResponse>("/meta", false, ct);
+        => GetAsync<MetaResponse>(ApiRoutes.Meta, false, ct);
 
     public Task<PreloginResponse> PreloginAsync(string username, CancellationToken ct)
-        => PostAsync<PreloginResponse>("/auth/prelogin", new PreloginRequest(username), false, ct);
+        => PostAsync<PreloginResponse>(ApiRoutes.Prelogin, new PreloginRequest(username), false, ct);
 
     public async Task<Session> RegisterAsync(RegisterRequest request, CancellationToken ct)
     {
-        var session = await PostAsync<Session>("/auth/register", request, false, ct, retry: false);
+        var session = await PostAsync<Session>(ApiRoutes.Register, request, false, ct, retry: false);
         SetSession(session);
 
         return session;
     }
 
     public Task<LoginResponse> LoginAsync(LoginRequest request, CancellationToken ct)
-        => PostAsync<LoginResponse>("/auth/login", request, false, ct, retry: false);
+        => PostAsync<LoginResponse>(ApiRoutes.Login, request, false, ct, retry: false);
 
     public Task<RecoverStartResponse> RecoverStartAsync(RecoverStartRequest request, CancellationToken ct)
-        => PostAsync<RecoverStartResponse>("/auth/recover/start", request, false, ct, retry: false);
+        => PostAsync<RecoverStartResponse>(ApiRoutes.RecoverStart, request, false, ct, retry: false);
 
     public async Task<Session> RecoverFinishAsync(RecoverFinishRequest request, CancellationToken ct)
     {
-        var session = await PostAsync<Session>("/auth/recover/finish", request, false, ct, retry: false);
+        var session = await PostAsync<Session>(ApiRoutes.RecoverFinish, request, false, ct, retry: false);
         SetSession(session);
 
         return session;
@@ -72,20 +72,20 @@ public sealed class SyncClient : ISyncApi
         => PostAsync<PairingResultResponse>(ApiRoutes.PairingResult(pairingId), request, false, ct);
 
     public Task ChangePasswordAsync(ChangePasswordRequest request, CancellationToken ct)
-        => SendNoContentAsync(HttpMethod.Post, "/auth/password", request, true, ct, retry: false);
+        => SendNoContentAsync(HttpMethod.Post, ApiRoutes.Password, request, true, ct, retry: false);
 
     public Task<IReadOnlyList<DeviceDto>> GetDevicesAsync(CancellationToken ct)
-        => GetAsync<IReadOnlyList<DeviceDto>>("/devices", true, ct);
+        => GetAsync<IReadOnlyList<DeviceDto>>(ApiRoutes.Devices, true, ct);
 
     public Task<StorageResponse> GetStorageAsync(CancellationToken ct)
-        => GetAsync<StorageResponse>("/account/storage", true, ct);
+        => GetAsync<StorageResponse>(ApiRoutes.AccountStorage, true, ct);
 
     public Task RemoveDeviceAsync(Guid deviceId, CancellationToken ct)
         => SendNoContentAsync(HttpMethod.Delete, ApiRoutes.Device(deviceId), null, true, ct);
 
     public async Task<long> PushChangesetAsync(Guid id, byte[] blob, CancellationToken ct)
     {
-        var response = await PostAsync<PushChangesetResponse>("/changesets", new PushChangesetRequest(id, blob), true, ct);
+        var response = await PostAsync<PushChangesetResponse>(ApiRoutes.Changesets, new PushChangesetRequest(id, blob), true, ct);
 
         return response.Seq;
     }
@@ -102,18 +102,18 @@ public sealed class SyncClient : ISyncApi
     }
 
     public Task PutSnapshotAsync(SnapshotDto snapshot, CancellationToken ct)
-        => SendNoContentAsync(HttpMethod.Put, "/snapshots", snapshot, true, ct);
+        => SendNoContentAsync(HttpMethod.Put, ApiRoutes.Snapshots, snapshot, true, ct);
 
     /// <summary>O snapshot mais recente; 404 vira <c>null</c> ("não há nada").</summary>
     public async Task<SnapshotDto?> GetLatestSnapshotAsync(CancellationToken ct)
     {
-        using var response = await SendAsync(HttpMethod.Get, "/snapshots/latest", null, true, ct, HttpStatusCode.NotFound);
+        using var response = await SendAsync(HttpMethod.Get, ApiRoutes.LatestSnapshot, null, true, ct, HttpStatusCode.NotFound);
 
         return response.StatusCode == HttpStatusCode.NotFound ? null : await ReadAsync<SnapshotDto>(response, ct);
     }
 
     public Task<CreatePairingResponse> CreatePairingAsync(CreatePairingRequest request, CancellationToken ct)
-        => PostAsync<CreatePairingResponse>("/pairing", request, true, ct, retry: false);
+        => PostAsync<CreatePairingResponse>(ApiRoutes.Pairing, request, true, ct, retry: false);
 
     public Task<PairingStatusResponse> GetPairingStatusAsync(Guid pairingId, CancellationToken ct)
         => GetAsync<PairingStatusResponse>(ApiRoutes.PairingStatus(pairingId), true, ct);
@@ -126,7 +126,7 @@ public sealed class SyncClient : ISyncApi
 
     public async Task DeleteAccountAsync(DeleteAccountRequest request, CancellationToken ct)
     {
-        await SendNoContentAsync(HttpMethod.Delete, "/account", request, true, ct, retry: false);
+        await SendNoContentAsync(HttpMethod.Delete, ApiRoutes.Account, request, true, ct, retry: false);
         SetSession(null);
     }
 
@@ -190,7 +190,7 @@ public sealed class SyncClient : ISyncApi
         await refreshGate.WaitAsync(ct);
         try
         {
-            var current = Session ?? throw new SyncServerException("invalid_credentials", "Sem sessão.", 401);
+            var current = Session ?? throw new SyncServerException(ErrorCodes.InvalidCredentials, "Sem sessão.", 401);
 
             // Outra tarefa trocou enquanto esta esperava: o token refrescado já serve.
             if (current.AccessToken != failedAccessToken)
@@ -203,7 +203,7 @@ public sealed class SyncClient : ISyncApi
                 var refreshed = await RunAsync(retryRefresh, async () =>
                 {
                     using var response = await SendOnceAsync(
-                        HttpMethod.Post, "/auth/refresh", new RefreshRequest(current.RefreshToken), null, ct);
+                        HttpMethod.Post, ApiRoutes.Refresh, new RefreshRequest(current.RefreshToken), null, ct);
 
                     if (!response.IsSuccessStatusCode)
                     {
@@ -231,7 +231,7 @@ public sealed class SyncClient : ISyncApi
     private async Task<HttpResponseMessage> SendOnceAsync(HttpMethod method, string? path, object? body, string? accessToken, CancellationToken ct)
     {
         using var request = new HttpRequestMessage(method, path);
-        request.Headers.TryAddWithoutValidation("PoolSync-Client-Version", clientVersion);
+        request.Headers.TryAddWithoutValidation(ApiHeaders.ClientVersion, clientVersion);
 
         if (body != null)
         {
@@ -249,12 +249,12 @@ public sealed class SyncClient : ISyncApi
         }
         catch (HttpRequestException)
         {
-            throw new SyncServerException("network_error", "Sem conexão com o servidor.", 0);
+            throw new SyncServerException(ErrorCodes.NetworkError, "Sem conexão com o servidor.", 0);
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
             // Estourou o timeout do HttpClient, não foi cancelamento de quem chamou.
-            throw new SyncServerException("network_error", "O servidor demorou demais para responder.", 0);
+            throw new SyncServerException(ErrorCodes.NetworkError, "O servidor demorou demais para responder.", 0);
         }
     }
 
@@ -301,11 +301,11 @@ public sealed class SyncClient : ISyncApi
         try
         {
             return await response.Content.ReadFromJsonAsync<T>(ApiJson.Options, ct)
-                ?? throw new SyncServerException("invalid_request", "Resposta vazia do servidor.", (int)response.StatusCode);
+                ?? throw new SyncServerException(ErrorCodes.InvalidRequest, "Resposta vazia do servidor.", (int)response.StatusCode);
         }
         catch (Exception error) when (error is JsonException or InvalidOperationException)
         {
-            throw new SyncServerException("invalid_request", "Resposta inválida do servidor.", (int)response.StatusCode);
+            throw new SyncServerException(ErrorCodes.InvalidRequest, "Resposta inválida do servidor.", (int)response.StatusCode);
         }
     }
 }

@@ -16,7 +16,7 @@ public static class LocalStore
         try
         {
             var json = JsonSerializer.SerializeToUtf8Bytes(state, PoolSyncJson.Options);
-            var blob = SecretBox.Seal(accountKey, json, AssociatedData.For("poolsync/local-state/v1"));
+            var blob = SecretBox.Seal(accountKey, json, AssociatedData.For(AssociatedData.LocalState));
             var tmp = path + ".tmp";
             using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
@@ -46,7 +46,7 @@ public static class LocalStore
         try
         {
             var blob = File.ReadAllBytes(path);
-            var json = SecretBox.Open(accountKey, blob, AssociatedData.For("poolsync/local-state/v1"));
+            var json = SecretBox.Open(accountKey, blob, AssociatedData.For(AssociatedData.LocalState));
             LocalState? state;
             try { state = JsonSerializer.Deserialize<LocalState>(json, PoolSyncJson.Options); }
             catch (JsonException) { throw new PoolSyncCryptoException("Estado local corrompido."); }

@@ -182,9 +182,9 @@ public sealed class SyncEngine
     private async Task RebootstrapAsync(CancellationToken ct)
     {
         var latest = await _api.GetLatestSnapshotAsync(ct).ConfigureAwait(false)
-            ?? throw new SyncServerException("cursor_expired", "Histórico apagado e sem snapshot no servidor.", 410);
+            ?? throw new SyncServerException(ErrorCodes.CursorExpired, "Histórico apagado e sem snapshot no servidor.", 410);
         if (latest.UpToSeq <= _local.Cursor)
-            throw new SyncServerException("cursor_expired",
+            throw new SyncServerException(ErrorCodes.CursorExpired,
                 "Histórico do servidor incompleto e sem snapshot mais novo; tente mais tarde.", 410);
         var snapshot = SnapshotCodec.Open(_accountKey, latest.Id, latest.UpToSeq, latest.Blob);
         _sync = snapshot.State.ToSyncState() with { Conflicts = _sync.Conflicts };
@@ -212,7 +212,7 @@ public sealed class SyncEngine
         catch (SyncServerException) { /* sem aviso, volta a tentar em breve */ }
         await PushOutboxAsync(ct).ConfigureAwait(false);
         try { await PullAsync(ct).ConfigureAwait(false); }
-        catch (SyncServerException e) when (e.Code == "cursor_expired")
+        catch (SyncServerException e) when (e.Code == ErrorCodes.CursorExpired)
         {
             await RebootstrapAsync(ct).ConfigureAwait(false);
         }
@@ -292,7 +292,7 @@ public sealed class SyncEngine
                     // nada (bug ou adulteração), sigo pelo snapshot de novo — a outbox e a
                     // chave de idempotência deixam o reenvio inócuo.
                     Save();
-                    throw new SyncServerException("cursor_expired",
+                    throw new SyncServerException(ErrorCodes.CursorExpired,
                         "Histórico do servidor incompleto; é preciso sincronizar de novo a partir do snapshot.", 410);
                 }
                 Changeset? cs;
@@ -371,7 +371,7 @@ public sealed class SyncEngine
     }
 
     private static SyncServerException InvalidResponse() =>
-        new("invalid_request", "Resposta inválida do servidor.", 200);
+        new(ErrorCodes.InvalidRequest, "Resposta inválida do servidor.", 200);
 
     private void Save()
     {

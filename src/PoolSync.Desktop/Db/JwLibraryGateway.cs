@@ -14,7 +14,7 @@ public sealed class JwLibraryGateway(
         var result = locator.Locate();
         if (result.Problem == JwLibraryProblem.NoDatabase
             && locator.ExpectedLocation() is { } expected
-            && File.Exists(expected.DbPath + ".poolsync-old"))
+            && File.Exists(expected.DbPath + SafeDbWriter.OldSuffixForRecovery))
         {
             writer.RecoverIfInterrupted(expected);
             result = locator.Locate();

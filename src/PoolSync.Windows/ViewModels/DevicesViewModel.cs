@@ -370,7 +370,7 @@ public sealed partial class DevicesViewModel : ObservableObject
 				break;
 			// The server reports client_outdated when this client is too old —
 			// name the real fix instead of the generic error.
-			case SyncServerException { Code: "client_outdated" } or UpdateRequiredException:
+			case SyncServerException { Code: ErrorCodes.ClientOutdated } or UpdateRequiredException:
 				Error = Strings.Onboarding_Error_ClientOutdated;
 				break;
 			default:

@@ -291,13 +291,13 @@ public sealed partial class OnboardingViewModel : ObservableObject
 
     private string? Friendly(Exception ex) => ex switch
     {
-        SyncServerException { Code: "username_taken" } => Strings.Onboarding_Error_UsernameTaken,
-        SyncServerException { Code: "invalid_credentials" } => Step == OnboardingStep.Recover
+        SyncServerException { Code: ErrorCodes.UsernameTaken } => Strings.Onboarding_Error_UsernameTaken,
+        SyncServerException { Code: ErrorCodes.InvalidCredentials } => Step == OnboardingStep.Recover
             ? Strings.Onboarding_Error_InvalidCredentialsRecover
             : Strings.Onboarding_Error_InvalidCredentials,
-        SyncServerException { Code: "rate_limited" } => Strings.Onboarding_Error_RateLimited,
-        SyncServerException { Code: "device_limit" } => Strings.Onboarding_Error_DeviceLimit,
-        SyncServerException { Code: "client_outdated" } => Strings.Onboarding_Error_ClientOutdated,
+        SyncServerException { Code: ErrorCodes.RateLimited } => Strings.Onboarding_Error_RateLimited,
+        SyncServerException { Code: ErrorCodes.DeviceLimit } => Strings.Onboarding_Error_DeviceLimit,
+        SyncServerException { Code: ErrorCodes.ClientOutdated } => Strings.Onboarding_Error_ClientOutdated,
         SyncServerException { IsTransient: true } => Strings.Onboarding_Error_Offline,
         SyncServerException => null,
         UpdateRequiredException => Strings.Onboarding_Error_ClientOutdated,
