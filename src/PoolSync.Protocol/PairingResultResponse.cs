@@ -7,7 +7,7 @@ public sealed record PairingResultResponse(string Status, Session? Session, byte
     private bool PrintMembers(StringBuilder builder)
     {
         builder.Append("Status = ").Append(Status)
-            .Append(", Session = ").Append((object?)Session)
+            .Append(", Session = ").Append(Session)
             .Append(", SealedAccountKey = ").Append(SealedAccountKey is null ? "" : Redacted.Mask);
         return true;
     }

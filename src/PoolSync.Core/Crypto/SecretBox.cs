@@ -30,8 +30,7 @@ public static class SecretBox
         RequireKey(key);
         using var k = Key.Import(Algorithm, key, KeyBlobFormat.RawSymmetricKey);
         var ciphertext = Algorithm.Encrypt(k, nonce, associatedData, plaintext);
-        byte[] sealedBox = [Version, .. nonce, .. ciphertext];
-        return sealedBox;
+        return [Version, .. nonce, .. ciphertext];
     }
 
     public static byte[] Open(ReadOnlySpan<byte> key, ReadOnlySpan<byte> sealedBox, ReadOnlySpan<byte> associatedData)
