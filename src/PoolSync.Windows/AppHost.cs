@@ -146,7 +146,7 @@ public sealed class AppHost
         var tasks = new Task[1 + _actions.Count];
         var i = 0;
         tasks[i++] = session;
-        foreach (var preparation in _actions) tasks[i++] = preparation;
+        foreach (var action in _actions) tasks[i++] = action;
         return tasks;
     }
 

@@ -36,7 +36,7 @@ public class CryptoTests
     public void Snapshot_round_trips_and_one_carrying_conflicts_is_refused()
     {
         var sync = Applier.ApplyLocal(SyncState.Empty, Op(Note("n1", "a")));
-        var snapshot = new Snapshot(Guid.NewGuid(), 7, SyncStateDto.From(sync, vetCore: false));
+        var snapshot = new Snapshot(Guid.NewGuid(), 7, SyncStateDto.From(sync, withConflicts: false));
 
         var opened = SnapshotCodec.Open(Key, snapshot.Id, 7, SnapshotCodec.Seal(Key, snapshot));
         Assert.Equal("a", opened.State.ToSyncState().State.OfType<Note>().Single().Content);
@@ -46,7 +46,7 @@ public class CryptoTests
             Conflicts = sync.Conflicts.Add(Note("n1", "a").Key,
                 new Conflict(Note("n1", "a").Key, Note("n1", "a"), new(2, 0, "b"), Note("n1", "b"), new(1, 0, "a"))),
         };
-        var shared = snapshot with { State = SyncStateDto.From(conflicted, vetCore: true) };
+        var shared = snapshot with { State = SyncStateDto.From(conflicted, withConflicts: true) };
         Assert.Throws<PoolSyncCryptoException>(() => SnapshotCodec.Open(Key, shared.Id, 7, SnapshotCodec.Seal(Key, shared)));
     }
 

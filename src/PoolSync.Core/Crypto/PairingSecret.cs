@@ -33,7 +33,7 @@ public sealed class PairingSecret
     public byte[] OpenAccountKey(byte[] sealedKey, Guid pairingId)
     {
         var accountKey = SecretBox.Open(SealKey, sealedKey, AssociatedData.For(AssociatedData.Pairing, pairingId));
-        if (accountKey.Length != Size)
+        if (accountKey.Length != AccountKey.Size)
             throw new PoolSyncCryptoException("Chave da conta com tamanho inválido.");
         return accountKey;
     }

@@ -328,7 +328,7 @@ public sealed class SyncEngine
             || _local.Cursor == 0 || _local.Outbox.Count > 0 || _local.Cursor < _local.SnapshotRetryAfterSeq)
             return;
         var snapshot = new Snapshot(Guid.NewGuid(), _local.Cursor,
-            SyncStateDto.From(_sync, vetCore: false));
+            SyncStateDto.From(_sync, withConflicts: false));
         var blob = SnapshotCodec.Seal(_accountKey, snapshot);
         if (blob.Length > ApiLimits.MaxSnapshotBytes)
         {
@@ -378,7 +378,7 @@ public sealed class SyncEngine
         var (wall, counter) = _clock.State;
         _local = _local with
         {
-            Sync = SyncStateDto.From(_sync, vetCore: true),
+            Sync = SyncStateDto.From(_sync, withConflicts: true),
             ClockWallMs = wall,
             ClockCounter = counter,
         };

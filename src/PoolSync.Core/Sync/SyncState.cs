@@ -37,12 +37,12 @@ public sealed record SyncStateDto(
 {
     public sealed record Version(RecordKey Key, VersionInfo Info);
 
-    /// <param name="vetCore">true (arquivo de estado local) guarda os conflitos; false (snapshot, compartilhado
+    /// <param name="withConflicts">true (arquivo de estado local) guarda os conflitos; false (snapshot, compartilhado
     /// com os outros aparelhos) os deixa de fora.</param>
-    public static SyncStateDto From(SyncState state, bool vetCore)
+    public static SyncStateDto From(SyncState state, bool withConflicts)
         => new(state.State.Records.Values.ToList(),
             state.Versions.Select(v => new Version(v.Key, v.Value)).ToList(),
-            vetCore ? state.Conflicts.Values.ToList() : []);
+            withConflicts ? state.Conflicts.Values.ToList() : []);
 
     public SyncState ToSyncState()
         => new(StudyState.From(Records),

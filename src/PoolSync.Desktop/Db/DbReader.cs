@@ -32,14 +32,14 @@ public sealed class DbReader(DesktopPaths paths)
             throw new InvalidDatabaseException("O banco do JW Library não foi encontrado.");
 
         // Lida antes da cópia.
-        var modified = File.GetCreationTimeUtc(location.DbPath);
+        var created = File.GetCreationTimeUtc(location.DbPath);
         var work = Path.Combine(paths.WorkDir, "read-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(work);
         try
         {
             var db = CopyDatabase(location, work);
             QuickCheck(db);
-            return new DbSnapshot(StudyReader.Read(db), modified);
+            return new DbSnapshot(StudyReader.Read(db), created);
         }
         finally
         {

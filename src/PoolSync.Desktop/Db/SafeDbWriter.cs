@@ -98,9 +98,9 @@ public sealed class SafeDbWriter
     /// Aqui não se abre conexão SQLite nenhuma.</summary>
     internal static void RecoverInterruptedSwap(JwLibraryLocation location, string recoveredDir)
     {
-        var spareGlobs = new[] { location.ShmPath, location.WalPath, location.DbPath };
+        var components = new[] { location.ShmPath, location.WalPath, location.DbPath };
         var finalNew = location.DbPath + NewSuffix;
-        bool anyOld = spareGlobs.Any(f => File.Exists(f + OldSuffix));
+        bool anyOld = components.Any(f => File.Exists(f + OldSuffix));
         bool anyNew = File.Exists(finalNew);
         if (!anyOld && !anyNew)
         {
@@ -112,7 +112,7 @@ public sealed class SafeDbWriter
         {
             if (!File.Exists(location.DbPath))
             {
-                foreach (var component in spareGlobs.Where(f => File.Exists(f + OldSuffix)))
+                foreach (var component in components.Where(f => File.Exists(f + OldSuffix)))
                 {
                     File.Move(component + OldSuffix, component);
                 }
@@ -132,7 +132,7 @@ public sealed class SafeDbWriter
                     }
 
                     Directory.CreateDirectory(dir);
-                    foreach (string component in spareGlobs.Select(f => f + OldSuffix).Append(finalNew).Where(File.Exists))
+                    foreach (string component in components.Select(f => f + OldSuffix).Append(finalNew).Where(File.Exists))
                     {
                         File.Move(component, Path.Combine(dir, Path.GetFileName(component)));
                     }
@@ -140,7 +140,7 @@ public sealed class SafeDbWriter
                 }
                 else
                 {
-                    var leftovers = spareGlobs.Select(f => f + OldSuffix).Where(File.Exists).ToList();
+                    var leftovers = components.Select(f => f + OldSuffix).Where(File.Exists).ToList();
                     if (leftovers.Count > 0)
                     {
                         string timestamp = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);

@@ -15,11 +15,11 @@ namespace PoolSync.Windows.Services;
 /// </summary>
 public sealed class ErrorReporter
 {
-    private string _version { get; }
+    private readonly string _version;
 
-    private Func<SyncStatusKind> _currentKind { get; }
+    private readonly Func<SyncStatusKind> _currentKind;
 
-    private ILogger _log { get; }
+    private readonly ILogger _log;
 
     private bool _open;
 

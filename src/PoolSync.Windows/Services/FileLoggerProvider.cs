@@ -120,8 +120,8 @@ public sealed class FileLoggerProvider : ILoggerProvider
 
     private sealed class FileLogger : ILogger
     {
-        private FileLoggerProvider _owner { get; }
-        private string _category { get; }
+        private readonly FileLoggerProvider _owner;
+        private readonly string _category;
 
         public FileLogger(FileLoggerProvider owner, string category)
         {

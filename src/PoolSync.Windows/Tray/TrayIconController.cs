@@ -115,8 +115,8 @@ public sealed class TrayIconController : IDisposable
         if (update is not null)
             _update.Header = StatusText.Format(Strings.Tray_Update, update);
 
-        foreach (var (title_, text) in _notifier.Next(snapshot))
-            _notifications.Show(title_, text);
+        foreach (var (toastTitle, text) in _notifier.Next(snapshot))
+            _notifications.Show(toastTitle, text);
     }
 
     private void TogglePause() => _ = _host.TogglePauseAsync();
