@@ -59,7 +59,7 @@ public sealed record DeviceDto(
 
 /// <summary>
 /// Phone-side request to open a pairing session. The proof verifier is computed client-side
-/// from proof_key and claim_token per <see cref="PoolSyncConstants"/>.
+/// from proof_key and claim_token per <c>PairingSecret</c>.
 /// </summary>
 /// <remarks>
 /// The byte field is redacted from <c>ToString()</c>. <c>EqualityComparer</c> on byte[] is
@@ -104,7 +104,7 @@ public sealed record PairingStatusResponse(string Status, string? DeviceName);
 
 /// <summary>
 /// Phone-side approval: <c>sealed_account_key</c> is the account_key wrapped to the laptop's
-/// <c>pair_pubkey</c> per <see cref="PoolSyncConstants"/>.
+/// <c>pair_pubkey</c> per <c>PairingSecret</c>.
 /// </summary>
 /// <remarks>
 /// The byte field is redacted from <c>ToString()</c>.

@@ -8,19 +8,19 @@ using PoolSync.Protocol;
 namespace PoolSync.Client.Account;
 
 /// <summary>
-/// The client's account façade (spec §13–§17): wires <see cref="SyncClient"/> — with its <see cref="Session"/>
+/// The client's account façade: wires <see cref="SyncClient"/> — with its <see cref="Session"/>
 /// populated and saved by the vault on each renewal — to <see cref="AccountService"/>, and knows how to put together
 /// the <see cref="SyncEngine"/> (<see cref="OpenEngineAsync"/>). It's where desktop and phone share the flow: each of
 /// them just provides the <see cref="ICredentialVault"/> and the <see cref="AccountFiles"/>. Everything here handles an
 /// already-installed app; the case with no account and no state file (with its one-shot migration) belongs to the UI
-/// host (Avalonia first run).
+/// host (the WPF first run).
 /// </summary>
 public sealed class ClientAccount
 {
     private readonly AccountFiles _files;
     private readonly ICredentialVault _vault;
 
-    /// <summary>The server itself (spec §27): fixed, never replaceable — only the substrate can use another ("unofficial server", spec §36).</summary>
+    /// <summary>The server itself: fixed, never replaceable — only the host program can point at another ("unofficial server").</summary>
     public static readonly Uri DefaultServer = new("https://sync.example");
 
     /// <summary>Hydrates from the vault (sign-out in another process would surface here). <paramref name="server"/> is the full base address (path included when under a segment); <paramref name="argon"/> allows lowering Argon2 for tests; <paramref name="clientVersion"/> is the version in the pipeline's request identity.</summary>
@@ -46,13 +46,13 @@ public sealed class ClientAccount
     /// <summary>Whether it has an account saved (the application's main condition for sync).</summary>
     public bool IsSignedIn => Credentials is not null;
 
-    /// <summary>The client itself, reused by the other stacked substrates (news, feedback).</summary>
+    /// <summary>The client itself, reused by the host's other features (news, feedback).</summary>
     public SyncClient Client { get; }
 
     /// <summary>Account flows (register/login/recovery/join by QR); created after <see cref="SyncClient"/> because it depends on it.</summary>
     public AccountService Accounts { get; }
 
-    /// <summary>Fired <i>after</i> the local wipe, so the receiver can shut down the engine (spec §16's "return to connect" on the phone).</summary>
+    /// <summary>Fired <i>after</i> the local wipe, so the receiver can shut down the engine (the phone's "return to connect").</summary>
     public event Action? SignedOut;
 
     /// <summary>The device whose identity goes with each login (kind, name, platform, version).</summary>
@@ -73,28 +73,28 @@ public sealed class ClientAccount
         Remember(AccountService.NormalizeUsername(username), credentials);
     }
 
-    /// <summary>Recovers the account without the password (spec §16): it needs the secret phrase and the new password.</summary>
+    /// <summary>Recovers the account without the password: it needs the secret phrase and the new password.</summary>
     public async Task RecoverAsync(string username, string phrase, string newPassword, CancellationToken ct)
     {
         var credentials = await Accounts.RecoverAsync(username, phrase, newPassword, ThisDevice, ct).ConfigureAwait(false);
         Remember(AccountService.NormalizeUsername(username), credentials);
     }
 
-    /// <summary>Second device (spec §15.3.2): the QR code carries username + account key and is single-use.</summary>
+    /// <summary>Second device: the QR code carries username + account key and is single-use.</summary>
     public async Task JoinByQrAsync(string qrUri, CancellationToken ct)
     {
         var credentials = await Accounts.JoinByQrAsync(qrUri, ThisDevice, ct).ConfigureAwait(false);
         Remember(string.Empty, credentials);
     }
 
-    /// <summary>Logged-in engine; the detail (substrate principle #6) sits in <see cref="AccountFiles.StateFile"/>.</summary>
+    /// <summary>Logged-in engine; the detail sits in <see cref="AccountFiles.StateFile"/>.</summary>
     public async Task<SyncEngine> OpenEngineAsync(CancellationToken ct)
     {
         var credentials = Credentials ?? throw new InvalidOperationException("not logged in");
         return await SyncEngine.OpenAsync(Client, credentials.AccountKey, _files.StateFile, credentials.DeviceId.ToString(), ct: ct).ConfigureAwait(false);
     }
 
-    /// <summary>Removes the device and then wipes the local data (spec §16: "This device's state is deleted locally only after the server confirmation" — any other failure propagates and nothing is wiped).</summary>
+    /// <summary>Removes the device and then wipes the local data ("This device's state is deleted locally only after the server confirmation" — any other failure propagates and nothing is wiped).</summary>
     public async Task SignOutAsync(CancellationToken ct)
     {
         var credentials = Credentials;
@@ -107,7 +107,7 @@ public sealed class ClientAccount
         ForgetLocally();
     }
 
-    /// <summary>Wipes the local credentials, session, state and queue (<i>Forgotten</i>, spec §18; the local part of sign-out).</summary>
+    /// <summary>Wipes the local credentials, session, state and queue (<i>Forgotten</i>; the local part of sign-out).</summary>
     public void ForgetLocally()
     {
         _forgetting = true;
@@ -124,7 +124,7 @@ public sealed class ClientAccount
 
     private bool _forgetting;
 
-    /// <summary>The client emitted <paramref name="session"/>: <see langword="null"/> means it can no longer be renewed (spec §15.3.7) => forgot.</summary>
+    /// <summary>The client emitted <paramref name="session"/>: <see langword="null"/> means it can no longer be renewed => forgot.</summary>
     private void OnSessionChanged(Session? session)
     {
         // We're wiping the local data ourselves (<see cref="ForgetLocally"/>): renewing back into the vault would undo that wipe.

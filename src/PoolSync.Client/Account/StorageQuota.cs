@@ -3,7 +3,7 @@ using PoolSync.Protocol;
 
 namespace PoolSync.Client.Account;
 
-/// <summary>Three levels of how full the cloud storage is (spec §20): the device watches this to decide what deserves a mention.</summary>
+/// <summary>Three levels of how full the cloud storage is: the device watches this to decide what deserves a mention.</summary>
 public enum StorageLevel
 {
     /// <summary>Below 80%: nothing to say.</summary>
@@ -14,7 +14,7 @@ public enum StorageLevel
     Critical,
 }
 
-/// <summary>What the server reports about the storage (spec §20): the free tier with quota 0 means there's no cap to show.</summary>
+/// <summary>What the server reports about the storage: the free tier with quota 0 means there's no cap to show.</summary>
 public sealed record StorageUsage(long UsedBytes, long QuotaBytes)
 {
     private const double Mb = 1024.0 * 1024;
@@ -32,7 +32,7 @@ public sealed record StorageUsage(long UsedBytes, long QuotaBytes)
         ? Math.Clamp((double)UsedBytes / QuotaBytes, 0, 1)
         : 0;
 
-    /// <summary>The level by the usage (spec §20): over 95%, 80–95%, under 80%; without a quota it's always normal.</summary>
+    /// <summary>The level by the usage: over 95%, 80–95%, under 80%; without a quota it's always normal.</summary>
     public StorageLevel Level
     {
         get

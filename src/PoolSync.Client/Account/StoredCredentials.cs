@@ -2,7 +2,7 @@ using PoolSync.Protocol;
 
 namespace PoolSync.Client.Account;
 
-/// <summary>Everything that stays in the system's secure storage (substrate DPAPI on Windows, substrate "libsecret" on Linux): the account key never goes to the plain-text state file.</summary>
+/// <summary>Everything that stays in the system's secure storage (DPAPI on Windows, "libsecret" on Linux): the account key never goes to the plain-text state file.</summary>
 public sealed record StoredCredentials(
     string Username,
     Guid AccountId,

@@ -5,9 +5,9 @@ using PoolSync.Core.Model;
 namespace PoolSync.Client.Sync;
 
 /// <summary>
-/// What the device without an account counts as a "difference" (spec §14 point 3): same study in the same order.
-/// Independent of the device's own titles (spec §13: low-level data is ignored), because the local library's titles
-/// weren't stored before, and the order matters by itself (spec §14: divergent annotations "shouldn't disappear
+/// What the device without an account counts as a "difference": same study in the same order.
+/// Independent of the device's own titles (low-level data is ignored), because the local library's titles
+/// weren't stored before, and the order matters by itself (divergent annotations "shouldn't disappear
 /// silently" — an account that gained events in another order is not "possibly equal").
 /// </summary>
 public static class DeviceState
@@ -33,7 +33,7 @@ public static class DeviceState
     /// <summary>The normalized record's hash (empty when there is no record) — what's uploaded to the account and what's compared against it.</summary>
     public static string NormalizedHash(StudyRecord? record) => HashOf(record) ?? "";
 
-    /// <summary>Digest of the whole provisional state (spec §16.2: so the park/unpark later can confirm the queue against it). Order-independent, so each device reaches the same value even if the host switches the substrate (sort by key, hash of the <i>normalized</i> records).</summary>
+    /// <summary>Digest of the whole provisional state (so the park/unpark later can confirm the queue against it). Order-independent, so each device reaches the same value even if the host program changes (sort by key, hash of the <i>normalized</i> records).</summary>
     public static string Fingerprint(StudyState state)
     {
         var sb = new StringBuilder();

@@ -2,21 +2,21 @@ using PoolSync.Core.Model;
 
 namespace PoolSync.Client.Sync;
 
-/// <summary>The device's verdict on the guard (spec §17): whether the queue should wait for explicit confirmation, how many were removed and from what kind.</summary>
+/// <summary>The device's verdict on the guard: whether the queue should wait for explicit confirmation, how many were removed and from what kind.</summary>
 public sealed record GuardVerdict(
     bool Tripped,
     int Deletions,
     IReadOnlyDictionary<RecordType, int> DeletedByType);
 
 /// <summary>
-/// The suspicion guard against mass deletion (spec §17): three conditions, and breaking any one of them sets it
+/// The suspicion guard against mass deletion: three conditions, and breaking any one of them sets it
 /// off — "file recreated" is the device's datum (whether the file went from present to absent between last time
 /// and now); the other two are pure functions of the states, and live here so the device and whatever tests it
 /// need to agree.
 /// </summary>
 public static class MassDeletionGuard
 {
-    /// <summary>Kinds watched by the third condition (spec §17: highlights, notes, tags or studies-as-records with prior history).</summary>
+    /// <summary>Kinds watched by the third condition (highlights, notes, tags or studies-as-records with prior history).</summary>
     private static readonly RecordType[] WatchedTypes =
     [
         RecordType.Highlight,

@@ -5,7 +5,7 @@ using NSec.Cryptography;
 namespace PoolSync.Core.Crypto;
 
 /// <summary>
-/// Chaves derivadas da senha-mestra nova: Argon2id → [HKDF-SHA256 por propósito] (§4.1).
+/// Chaves derivadas da senha-mestra nova: Argon2id → [HKDF-SHA256 por propósito].
 /// A senha nunca sai do aparelho; salt e parâmetros são públicos e o servidor os recebe.
 /// </summary>
 public sealed record PasswordKeys(byte[] AuthKey, byte[] WrapKey)

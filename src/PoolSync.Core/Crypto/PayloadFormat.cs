@@ -11,7 +11,7 @@ internal static class PayloadFormat
     /// Lê o <c>format</c> ANTES de desserializar o tipo tipado: um cliente novo (v2) pode ter
     /// enviado um campo não existente no v1 — com <c>UnmappedMemberHandling.Disallow</c> a
     /// desserialização falharia como "pacote inválido" antes da verificação de formato. Ordem
-    /// correta: decifra → olha format → só então desserializa (§4.3 regra 4: tolerância a format
+    /// correta: decifra → olha format → só então desserializa (tolerância a format
     /// desconhecido não carrega campos piores — um servidor cego não pode elevar o próprio format).
     /// </summary>
     public static void CheckRaw(byte[] json)

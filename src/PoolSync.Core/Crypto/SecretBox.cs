@@ -4,7 +4,7 @@ using NSec.Cryptography;
 namespace PoolSync.Core.Crypto;
 
 /// <summary>
-/// Criptografia autenticada do PoolSync (§4.3): XChaCha20-Poly1305, nonce aleatório de 24 bytes.
+/// Criptografia autenticada do PoolSync: XChaCha20-Poly1305, nonce aleatório de 24 bytes.
 /// Envelope = version(1) ‖ nonce(24) ‖ ciphertext+tag. Falha de autenticação lança
 /// <see cref="PoolSyncCryptoException" /> — o chamador decide se o pacote é ignorado ou rejeitado.
 /// </summary>

@@ -4,7 +4,7 @@ using PoolSync.Core.Sync;
 
 namespace PoolSync.Core.Crypto;
 
-/// <summary>Snapshot cifrado + metadados vistos pelo servidor (§5.2, §7).</summary>
+/// <summary>Snapshot cifrado + metadados vistos pelo servidor.</summary>
 public sealed record Snapshot(Guid Id, long UpToSeq, SyncStateDto State,
     // Cliente NOVO sempre preenche com PayloadFormat.Current — se não, um cliente v2 antigo
     // substituiria snapshot v3 por v2 perdendo campos (regressão de durabilidade).

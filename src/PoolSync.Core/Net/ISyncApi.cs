@@ -2,7 +2,7 @@ using PoolSync.Protocol;
 
 namespace PoolSync.Core.Net;
 
-/// <summary>Transporte do servidor como ele é visto pelo cliente (§6).</summary>
+/// <summary>Transporte do servidor como ele é visto pelo cliente.</summary>
 public interface ISyncApi
 {
     Task<long> PushChangesetAsync(Guid id, byte[] blob, CancellationToken ct);

@@ -67,7 +67,7 @@ public static class LocalStore
             foreach (var item in state.Outbox)
                 if (item is null || item.Blob is null)
                     throw new PoolSyncCryptoException("Estado local corrompido.");
-            // #31: the dashboard view also comes from a decrypted JSON (handcrafted with
+            // The dashboard view also comes from a decrypted JSON (handcrafted with
             // valid AEAD) — each cached record re-enters the normal validation, so
             // DashboardView can trust its values without defensive try per render.
             if (state.DeviceBase is not null)

@@ -7,12 +7,12 @@ using PoolSync.Desktop.JwLibrary;
 
 namespace PoolSync.Desktop.Db;
 
-/// <summary>Grava no banco do JW Library seguindo a ordem do spec (§Etapa 5): bloqueia se ele
+/// <summary>Grava no banco do JW Library nesta ordem: bloqueia se ele
 /// está aberto → copia o original para o backup rotativo → pluga uma cópia num diretório de
 /// trabalho → roda as migrações reais → checkpoint/desliga WAL → troca atômica, guardando o
 /// original sob o sufixo ".poolsync-old" até o sucesso (rollback em desastre).
 ///
-/// A troca nunca é do banco sozinho nem do -wal/-shm sozinhos (§4): juntos, esses arquivos formam
+/// A troca nunca é do banco sozinho nem do -wal/-shm sozinhos: juntos, esses arquivos formam
 /// o estado daquele banco. Todos os sidecars e o banco são movidos juntos para ".poolsync-old" e,
 /// se a troca falhar, voltam ao lugar.
 ///

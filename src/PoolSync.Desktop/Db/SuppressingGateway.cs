@@ -5,7 +5,7 @@ namespace PoolSync.Desktop.Db;
 
 /// <summary>Decora o acesso real ao banco do JW Library suprimindo o watcher de mudanças
 /// durante cada operação, para que as gravações e o backup do próprio PoolSync não contem
-/// como uma mudança do usuário (spec §Etapa 6: "ignorar as mudanças que o próprio PoolSync
+/// como uma mudança do usuário ("ignorar as mudanças que o próprio PoolSync
 /// acabou de fazer").</summary>
 public sealed class SuppressingGateway : IJwLibraryGateway
 {

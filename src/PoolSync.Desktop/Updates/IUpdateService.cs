@@ -1,6 +1,6 @@
 namespace PoolSync.Desktop.Updates;
 
-/// <summary>Etapa 9 (PX.3) §Instalador e atualizações (spec): a abstração sobre o
+/// <summary>Instalador e atualizações: a abstração sobre o
 /// autoupdate do Velopack — o app baixa a atualização em segundo plano e a aplica ao
 /// reiniciar ou ao sair.</summary>
 public interface IUpdateService

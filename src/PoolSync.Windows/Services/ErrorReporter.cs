@@ -9,7 +9,7 @@ namespace PoolSync.Windows.Services;
 
 /// <summary>
 /// Mostra ao utilizador um relatório de erro não tratado, com opção de copiá-lo. Existe
-/// SEMPRE à mão, nunca um executável separado — um erro na SDK não pode depender de um
+/// SEMPRE à mão, nunca um executável separado — um erro no app não pode depender de um
 /// utilitário que tem de estar na pasta certa, e no momento em que o erro ocorre já ninguém
 /// procura por ele. O relatório segue a disposição da spec: versão, estado, data, motivo.
 /// </summary>
@@ -23,7 +23,7 @@ public sealed class ErrorReporter
 
     private bool _open;
 
-    /// <param name="version">Versão da Windows SDK no relatório.</param>
+    /// <param name="version">Versão do PoolSync no relatório.</param>
     /// <param name="currentKind">Estado atual da ponte — indica ao leitor o que o programa fazia.</param>
     public ErrorReporter(string version, Func<SyncStatusKind> currentKind, ILogger log)
     {

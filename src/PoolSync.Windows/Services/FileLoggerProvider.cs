@@ -8,8 +8,8 @@ namespace PoolSync.Windows.Services;
 /// Grava os logs da biblioteca em ficheiros diários, para investigar problemas que só
 /// aparecem no computador de um cliente.
 ///
-/// A SDK não pode obrigar o produto a ter ferramentas de diagnóstico. Logging, por si, é
-/// algo que se liga ao ILoggerFactory; o Windows SDK acrescenta a isso a escrita num
+/// O app não pode obrigar o produto a ter ferramentas de diagnóstico. Logging, por si, é
+/// algo que se liga ao ILoggerFactory; o app acrescenta a isso a escrita num
 /// ficheiro porque, sem ele, um utilizador que reporta um problema só oferece um screenshot.
 /// Para provider mais elaborado, ligue-o você também ao mesmo ILoggerFactory (serilog,
 /// NLog…) — nada aqui o impede.

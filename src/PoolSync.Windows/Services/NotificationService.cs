@@ -5,7 +5,7 @@ namespace PoolSync.Windows.Services;
 
 /// <summary>
 /// Notificações nativas do Windows (balões do tray), para o app de integração que tem o
-/// TrayIcon embutido. A SDK só emite balões; regras de frequência e textos pertencem ao app.
+/// TrayIcon embutido. Este serviço só emite balões; regras de frequência e textos pertencem ao app.
 /// </summary>
 public sealed class NotificationService
 {

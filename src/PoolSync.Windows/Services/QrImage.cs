@@ -5,7 +5,7 @@ using QRCoder;
 namespace PoolSync.Windows.Services;
 
 /// <summary>
-/// Gera o QR headless como bitmap monocromático, com quiet zone de 4 módulos (spec §5.10).
+/// Gera o QR headless como bitmap monocromático, com quiet zone de 4 módulos.
 /// </summary>
 public static class QrImage
 {
@@ -13,7 +13,7 @@ public static class QrImage
 
     /// <summary>
     /// Renderiza o payload num bitmap em tons de cinzento, congelado para poder ser usado
-    /// em qualquer thread (ECL M, quiet zone 4 — spec §5.10).
+    /// em qualquer thread (ECL M, quiet zone 4).
     /// </summary>
     public static BitmapSource Render(string payload)
     {

@@ -9,7 +9,7 @@ using PoolSync.Windows.Views;
 
 namespace PoolSync.Windows.Tray;
 
-/// <summary>design/12 §12.1: the colour badge next to the leaf, and the quick menu.</summary>
+/// <summary>The colour badge next to the leaf, and the quick menu.</summary>
 public sealed class TrayIconController : IDisposable
 {
     private const int MaxToolTip = 120;
@@ -48,7 +48,7 @@ public sealed class TrayIconController : IDisposable
         _conflicts = Item("", () => _showWindow(AppPage.Conflicts));
         _addPhone = Item(Strings.Tray_AddPhone, () => _showWindow(AppPage.Devices));
         _pause = Item("", TogglePause);
-        // Click = restart into the new version (design/15 §15.4). VelopackApp.Run is
+        // Click = restart into the new version. VelopackApp.Run is
         // the re-entry point: it applies and relaunches.
         _update = Item("", () => restartForUpdate?.Invoke());
 

@@ -4,10 +4,10 @@ using PoolSync.Windows.ViewModels;
 
 namespace PoolSync.Windows.Tray;
 
-/// <summary>design/12 §12.5: one toast for new conflicts and one per first connection.</summary>
+/// <summary>One toast for new conflicts and one per first connection.</summary>
 public sealed class TrayNotifier
 {
-    /// Statuses announced once when they are entered. 14 (design/18) is a user fix: say what happened.
+    /// Statuses announced once when they are entered: say what happened.
     private static readonly SyncStatusKind[] Announced =
     [
         SyncStatusKind.WaitingForJwLibraryToClose,

@@ -240,7 +240,7 @@ public sealed partial class DevicesViewModel : ObservableObject
 		catch (SyncServerException ex) when (ex.StatusCode is 404 or 409)
 		{
 			// Raced server-side: the claim window closed between the poll
-			// and approve, or someone else's claim already won (DEV-003).
+			// and approve, or someone else's claim already won.
 			if (IsCurrent(cts))
 			{
 				EndPairing(PairingState.Expired);
@@ -324,8 +324,8 @@ public sealed partial class DevicesViewModel : ObservableObject
 
 	private void Expire()
 	{
-		// A claim nobody decided on is rejected by the app at local expiry
-		// (DEV-003); the server TTL backstops a client that dies first.
+		// A claim nobody decided on is rejected by the app at local expiry;
+		// the server TTL backstops a client that dies first.
 		var wasClaimed = PairingState == PairingState.Claimed;
 		var pending = _qr;
 		EndPairing(PairingState.Expired);
@@ -344,7 +344,7 @@ public sealed partial class DevicesViewModel : ObservableObject
 		_ticker?.Dispose();
 		_ticker = null;
 		// The payload carries the private key the moment the poll claims the
-		// pairing (DEV-003); an ended pairing must not keep that secret bound
+		// pairing; an ended pairing must not keep that secret bound
 		// to the view while the ViewModel lives on (until Done's dismount).
 		if (state is PairingState.None or PairingState.Done or PairingState.Expired)
 		{
@@ -383,7 +383,7 @@ public sealed partial class DevicesViewModel : ObservableObject
 	// The window consumer's ticker: a WPF DispatcherTimer ticking every second
 	// to keep QrInstructions' countdown alive, stopped when the handle is
 	// disposed. The tray injects a no-op ticker instead — pairing lives on the
-	// Devices page, which the tray host never renders (DEV-003).
+	// Devices page, which the tray host never renders.
 	private static IDisposable StartDispatcherTicker(Action tick)
 	{
 		var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };

@@ -10,13 +10,13 @@ using PoolSync.Windows.Resources;
 namespace PoolSync.Windows.ViewModels;
 
 /// <summary>
-/// The account's storage bar on Home (design/16). Hidden until the first response
+/// The account's storage bar on Home. Hidden until the first response
 /// lands; refreshed after every real sync drain, but not while the idle poller
 /// answered "nothing to do", which would refresh every five minutes.
 /// </summary>
 public sealed partial class StorageBarViewModel : ObservableObject
 {
-    /// <summary>design/16: accent blue, warning orange, critical red.</summary>
+    /// <summary>Accent blue, warning orange, critical red.</summary>
     private static readonly Brush Normal = Freeze(Color.FromRgb(0x00, 0x67, 0xC0));
     private static readonly Brush Warning = Freeze(Color.FromRgb(0xF9, 0x73, 0x16));
     private static readonly Brush Critical = Freeze(Color.FromRgb(0xE5, 0x48, 0x4D));
