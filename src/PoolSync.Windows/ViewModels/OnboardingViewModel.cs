@@ -15,8 +15,8 @@ using PoolSync.Windows.Resources;
 namespace PoolSync.Windows.ViewModels;
 
 /// <summary>
-/// Ведёт первый запуск от приветствия до найденной базы JW Library.
-/// Один экземпляр на всё окно онбординга; шаги меняются свойством Step.
+/// Leads the first run from the welcome to the JW Library database found.
+/// One instance for the whole onboarding window; the steps change through Step.
 /// </summary>
 public sealed partial class OnboardingViewModel : ObservableObject
 {
@@ -39,10 +39,10 @@ public sealed partial class OnboardingViewModel : ObservableObject
     [ObservableProperty] private string recoveryPhrase = "";
 
     public IReadOnlyList<string> Words { get; private set; } = [];
-    /// <summary>Те же Words, разложенные по WordColumns колонкам колонка за
-    /// колонкой, каждая ячейка уже нумерована: «7. market». Ячейки идут
-    /// строка за строкой, поэтому индекс ячейки не совпадает с индексом
-    /// слова в Words.</summary>
+    /// <summary>The same Words laid out in WordColumns columns, column by
+    /// column, each cell already numbered: "7. market". The cells run row
+    /// by row, so a cell's index is not the word's index in
+    /// Words.</summary>
     public IReadOnlyList<string> WordCells { get; private set; } = [];
     public IReadOnlyList<int> AskedPositions { get; private set; } = []; // 1-based
     public string[] Answers { get; private set; } = new string[AskedWordCount];
@@ -66,15 +66,15 @@ public sealed partial class OnboardingViewModel : ObservableObject
     }
 
     public event Action? Completed;
-    /// <summary>Пользователь подтвердил 24 слова; из памяти они к этому
-    /// моменту уже убраны.</summary>
+    /// <summary>The user confirmed the 24 words; by then they are already
+    /// gone from memory.</summary>
     public event Action? WordsConfirmed;
 
     [ObservableProperty] private OnboardingStep step = OnboardingStep.Welcome;
     [ObservableProperty] private string? error;
     [ObservableProperty] private bool busy;
-    /// <summary>Отдельный баннер над формами; задаётся параметром
-    /// конструктора.</summary>
+    /// <summary>A banner of its own above the forms; set by the
+    /// constructor's parameter.</summary>
     [ObservableProperty] private string? notice;
     [ObservableProperty] private bool startWithWindows = true;
     [ObservableProperty] private JwLibraryProblem? jwProblem;
@@ -89,8 +89,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
     public bool ShowBack => !Busy && Step is OnboardingStep.Choose or OnboardingStep.Register
         or OnboardingStep.Login or OnboardingStep.Recover or OnboardingStep.ConfirmWords;
 
-    /// <summary>Кнопка установки JW Library на шаге поиска — только когда
-    /// приложение не установлено.</summary>
+    /// <summary>The button that installs JW Library on the find step, only when
+    /// the app is not installed.</summary>
     public bool ShowStoreButton =>
         JwProblem == JwLibraryProblem.NotInstalled;
 
@@ -98,17 +98,17 @@ public sealed partial class OnboardingViewModel : ObservableObject
         ? Strings.Onboarding_Find_NotInstalled
         : Strings.Onboarding_Find_NoDatabase;
 
-    /// <summary>Крестик доступен, пока не идёт сетевой вызов и на экране
-    /// нет 24 слов (ни показа, ни сверки).</summary>
+    /// <summary>The close button works while no network call runs and the
+    /// 24 words are not on screen (neither shown nor checked).</summary>
     public bool CanClose =>
         !Busy
         && Step is not (OnboardingStep.ShowWords or OnboardingStep.ConfirmWords);
 
-    /// <summary>Идёт показ или сверка 24 слов.</summary>
+    /// <summary>The 24 words are being shown or checked.</summary>
     public bool WordsPending => Step is OnboardingStep.ShowWords or OnboardingStep.ConfirmWords;
 
-    /// <summary>Отменяет вызов регистрации/входа и затирает 24 слова из
-    /// памяти.</summary>
+    /// <summary>Cancels the register/login call and wipes the 24 words from
+    /// memory.</summary>
     public void Cancel()
     {
         _cts.Cancel();
@@ -120,8 +120,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
     private bool CanNext() => !Busy
         && Step is OnboardingStep.Welcome or OnboardingStep.ShowWords or OnboardingStep.Done;
 
-    /// <summary>Welcome → Choose, ShowWords → ConfirmWords (со свежей
-    /// выборкой проверяемых слов), Done → завершение.</summary>
+    /// <summary>Welcome → Choose, ShowWords → ConfirmWords (with a fresh
+    /// draw of the words to check), Done → finish.</summary>
     [RelayCommand(CanExecute = nameof(CanNext))]
     private void Next()
     {
@@ -141,7 +141,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
         }
     }
 
-    /// <summary>Назад работает везде, где не идёт сетевой вызов.</summary>
+    /// <summary>Back works everywhere no network call is running.</summary>
     [RelayCommand(CanExecute = nameof(CanNavigate))]
     private void Back()
     {
@@ -183,7 +183,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
     [RelayCommand]
     private async Task SubmitAsync()
     {
-        if (Busy) return; // защита от двойного клика
+        if (Busy) return; // guard against a double click
         Error = null;
         switch (Step)
         {
@@ -205,8 +205,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanNavigate))]
     private void RetryFind() => GoToFindStep();
 
-    /// <summary>Открывает страницу JW Library в Microsoft Store через
-    /// оболочку Windows.</summary>
+    /// <summary>Opens JW Library's page in the Microsoft Store through the
+    /// Windows shell.</summary>
     [RelayCommand]
     private static void OpenStore()
     {
@@ -270,8 +270,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
         Step = locate.Problem == null ? OnboardingStep.Done : OnboardingStep.FindJwLibrary;
     }
 
-    /// <summary>Любое из сетевых действий выше — Busy на время вызова,
-    /// отмена молча, прочие ошибки — в Error.</summary>
+    /// <summary>Any of the network actions above: Busy during the call,
+    /// a cancel silently, other errors into Error.</summary>
     private async Task RunAsync(Func<CancellationToken, Task> action)
     {
         Busy = true;
@@ -315,8 +315,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
         return false;
     }
 
-    /// <summary>Правило пароля — в одном месте: пароль входа ≥ 10 символов,
-    /// совпадение с повтором.</summary>
+    /// <summary>The password rule in one place: at least the minimum length,
+    /// and the same as its repeat.</summary>
     private bool ValidateNewPassword()
     {
         if (Password.Length < AccountService.MinPasswordLength)
@@ -375,8 +375,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
         ? StatusText.Format(Strings.Onboarding_Confirm_Word, AskedPositions[index])
         : "";
 
-    /// <summary>Колонка за колонкой: ячейки идут строка за строкой, а слово
-    /// для ячейки берётся из исходного списка с его номером: «7. market».</summary>
+    /// <summary>Column by column: the cells run row by row, and each cell's
+    /// word comes from the source list with its number: "7. market".</summary>
     private static string[] Layout(IReadOnlyList<string> words, int columnCount)
     {
         var rows = (words.Count + columnCount - 1) / columnCount;
