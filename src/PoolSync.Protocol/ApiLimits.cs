@@ -6,7 +6,7 @@ public static class ApiLimits
     /// <summary>Maximum changeset blob size in bytes (before encryption).</summary>
     public const int MaxChangesetBytes = 1 * 1024 * 1024;
 
-    /// <summary>Maximum full-deck snapshot size in bytes.</summary>
+    /// <summary>Maximum full snapshot size in bytes.</summary>
     public const int MaxSnapshotBytes = 64 * 1024 * 1024;
 
     /// <summary>Per-account storage quota (sums changesets + snapshots).</summary>

@@ -34,14 +34,14 @@ public sealed record SettingsServices
 	public required Func<string, string, CancellationToken, Task> ChangePassword { get; init; }
 
 	/// <summary>
-	/// Deletes the account with its password (DELETE /me), and on success the
+	/// Deletes the account with its password (DELETE /account), and on success the
 	/// window signs out. Used when the password is there to confirm it's the
 	/// owner.
 	/// </summary>
 	public required Func<string, CancellationToken, Task> DeleteAccount { get; init; }
 
 	/// <summary>
-	/// Signs this device out (DELETE /me/session) and then the user. Server's
+	/// Signs this device out (DELETE /devices/{id}) and then the user. Server's
 	/// objection first, so a refused delete signs nothing out.
 	/// </summary>
 	public required Func<Task> SignOut { get; init; }
@@ -55,7 +55,7 @@ public sealed record SettingsServices
 
 	/// <summary>
 	/// Restores this account's backups from the server. Yes/No first, then a close
-	/// second so the user can move whatever's in Saved Games out of the way before
+	/// second so the user can move whatever's in JW Library out of the way before
 	/// it's overwritten. True if it restored anything; false if cancelled or failed.
 	/// </summary>
 	public required Func<Task<bool>> RestoreFromAccount { get; init; }
